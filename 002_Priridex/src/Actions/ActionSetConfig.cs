@@ -1,0 +1,45 @@
+using System;
+using System.Windows.Forms;
+using Priridex.Logging;
+using System.Xml.Serialization;
+using Priridex.Controller;
+
+using Priridex.Actions.XmlSerializerClasses;
+using Priridex.Settings;
+using Priridex.Configuration;
+
+namespace Priridex.Actions
+{
+	public class ActionSetConfig : Action
+	{
+		public String KeyName { get; set; }
+
+		public String ValueName { get; set; }
+
+		public String ValueData { get; set; }
+
+		public ActionSetConfig()
+		{
+			KeyName = String.Empty;
+			ValueName = String.Empty;
+			ValueData = String.Empty;
+		}
+
+		public Boolean Run()
+		{
+			LogManager.Log(LoggingLevel.DEBUG, String.Format(LogMessages.SettingChangeProcessing, ValueName, ValueData));
+
+			Boolean success = false;
+
+			if (!Cancelled)
+			{
+
+				if (success)
+				{
+					success = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.DefaultDownloadTries), 1);
+				}
+            }
+			return (success && !Cancelled);
+		}
+	}
+}

@@ -6,6 +6,7 @@ namespace Priridex
     public enum AppType
     {
         Captiv8 = 0,
-        iVue = 1
+        iVue = 1,
+        APP_BROWSER = iVue
     }
 }

@@ -18,7 +18,7 @@ namespace Priridex
     {
       InitializeComponent();
 
-      Uri initialUri = new Uri(Path.Combine(AppController.ApplicationFolder, SettingsManager.Settings.GetString(ConfigProperties.STARTPAGE_URI)));
+      Uri initialUri = new Uri(Path.Combine(AppController.ApplicationFolder, SettingsManager.Settings.GetString(ConfigProperties.iVueSplashURI)));
 
       webBrowser.Url = initialUri;
       this.Text = "Priridex i-Vue Client";
@@ -105,7 +105,7 @@ namespace Priridex
     }
     private void wb_NavigateError(object sender, WebBrowserNavigateErrorEventArgs e)
     {
-      string strUri = SettingsManager.Settings.GetString(ConfigProperties.NAVERROR_URI);
+      string strUri = SettingsManager.Settings.GetString(ConfigProperties.iVueNoWebCommsURI);
       Uri navErrorUri = new Uri(Path.Combine(AppController.ApplicationFolder, strUri));
       LogManager.Log(LoggingLevel.INFO, "Loading NavError URI " + navErrorUri.AbsoluteUri);
       try

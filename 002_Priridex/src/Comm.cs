@@ -43,7 +43,9 @@ namespace Priridex
             SITE_NOT_FOUND,
             SEND_FAILED,
             RECEIVE_FAILED,
-            TIMEOUT
+            TIMEOUT,
+            FAILED_BAD_REQUEST,
+            FAILED_HOST_SERVICE
         }
 
         /// <summary>
@@ -79,7 +81,7 @@ namespace Priridex
 
             // The two settings are joined with no separator. Because the stored paths begin with
             // "installations/", the server URL must end with a slash.
-            string sendUri = SettingsManager.Settings.GetString(ConfigProperties.RemoteServerUrl) + SettingsManager.Settings.GetString(ConfigProperties.CmsSendResponsePath);  // created the function to post the doc to
+            string sendUri = SettingsManager.Settings.GetString(ConfigProperties.iVueContentDomain) + SettingsManager.Settings.GetString(ConfigProperties.XMLUploadURI);  // created the function to post the doc to
 
             // The report must be written to disk first, because the upload reads it back from
             // XmlName.
@@ -114,7 +116,7 @@ namespace Priridex
 
             writer.WriteStartElement(CmsKeywords.LicenseDetails);
             writer.WriteStartElement(CmsKeywords.Key);
-            writer.WriteString(SettingsManager.Settings.GetString(ConfigProperties.Activation));
+            writer.WriteString(SettingsManager.Settings.GetString(ConfigProperties.ActivationKey));
             writer.WriteEndElement();
             writer.WriteEndElement();
             Rectangle resRectangle = Screen.PrimaryScreen.Bounds;
@@ -166,7 +168,7 @@ namespace Priridex
 
             // Basic authentication uses an empty user name and the activation key as the password.
             // For key "abc" the header value is "Basic OmFiYw==", the Base64 of ":abc".
-            string password = SettingsManager.Settings.GetString(ConfigProperties.Activation);
+            string password = SettingsManager.Settings.GetString(ConfigProperties.ActivationKey);
             string username = string.Empty;
 
             // Nothing is posted when the path, the file text or the server URL is empty.
@@ -233,7 +235,7 @@ namespace Priridex
                                 string responseDoc = Encoding.UTF8.GetString(buffer);
                                 Priridex.Logging.LogManager.Log(LoggingLevel.INFORMATIONAL, "Command Upload Success: " + Environment.NewLine + "========= PURE RESPONSE ========" + Environment.NewLine + responseDoc + Environment.NewLine + "========= END ========");
 
-                                FileInfo fiFlash = new FileInfo(SettingsManager.Settings.GetString(ConfigProperties.Activation));
+                                FileInfo fiFlash = new FileInfo(SettingsManager.Settings.GetString(ConfigProperties.ActivationKey));
                             }
                             else
                             {

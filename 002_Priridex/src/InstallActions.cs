@@ -19,7 +19,7 @@ namespace Priridex
     {
       try
       {
-        DirectoryInfo mediaDirectory = new DirectoryInfo(Path.Combine(AppController.ApplicationFolder, SettingsManager.Settings.GetString(ConfigProperties.WRITE_MEDIAPATH)));
+        DirectoryInfo mediaDirectory = new DirectoryInfo(Path.Combine(AppController.ApplicationFolder, SettingsManager.Settings.GetString(ConfigProperties.MediaLocation)));
         if (mediaDirectory.Exists == false)
         {
           mediaDirectory.Create();
@@ -37,7 +37,7 @@ namespace Priridex
       LogManager.Log(LoggingLevel.HLIGHT, "Deleting all media files");
       try
       {
-        DirectoryInfo mediaDirectory = new DirectoryInfo(Path.Combine(AppController.ApplicationFolder, SettingsManager.Settings.GetString(ConfigProperties.WRITE_MEDIAPATH)));
+        DirectoryInfo mediaDirectory = new DirectoryInfo(Path.Combine(AppController.ApplicationFolder, SettingsManager.Settings.GetString(ConfigProperties.MediaLocation)));
         if (mediaDirectory.Exists)
         {
           mediaDirectory.Delete(true);
@@ -189,8 +189,8 @@ namespace Priridex
       int attempts = 3;
       Program.LoginSetting retVal = Program.LoginSetting.LOGIN_UNKNOWN;
 
-      string uri = SettingsManager.Settings.GetString(ConfigProperties.SERVER_ADDRESS);
-      uri += SettingsManager.Settings.GetString(ConfigProperties.CMS_RUN_REL_URL);
+      string uri = SettingsManager.Settings.GetString(ConfigProperties.iVueContentDomain);
+      uri += SettingsManager.Settings.GetString(ConfigProperties.InstallURI);
 
       string xml = System.String.Empty;
       Comm.CommResult result;
@@ -264,13 +264,13 @@ namespace Priridex
     private bool RegisterUnInstall(Comm comms)
     {
       bool success = true;
-      string uri = SettingsManager.Settings.GetString(ConfigProperties.CMS_RUN_PARAM_UNINSTALL);
+      string uri = SettingsManager.Settings.GetString(ConfigProperties.UnInstallURI);
       if ((String.IsNullOrEmpty(uri) == false))
       {
         LogManager.Log(LoggingLevel.HLIGHT, "Informing CMS of uninstall");
 
         // Inform the CMS that the client is uninstalling
-        uri = SettingsManager.Settings.GetString(ConfigProperties.SERVER_ADDRESS) + uri;
+        uri = SettingsManager.Settings.GetString(ConfigProperties.iVueContentDomain) + uri;
 
         int attempts = 5;
         Comm.CommResult result;

@@ -40,23 +40,23 @@ namespace Priridex
         private void InfoOK_Click(object sender, EventArgs e)
         {
             var generatedPath = InstallationText.Text;
-            SettingsManager.Settings.SetProperty(ConfigProperties.Activation, generatedPath);
+            SettingsManager.Settings.SetProperty(ConfigProperties.ActivationKey, generatedPath);
 
 
             // Each server path is a fixed prefix plus the raw key; for key "abc" this gives
             // "installations/play/abc". The paths are later appended to the server URL, which is
             // why TestFields rejects keys containing spaces.
             generatedPath = "installations/play/" + InstallationText.Text;
-            SettingsManager.Settings.SetProperty(ConfigProperties.CmsGetCommandPath, generatedPath);
+            SettingsManager.Settings.SetProperty(ConfigProperties.XMLDownloadURI, generatedPath);
 
             generatedPath = "installations/update/" + InstallationText.Text;
-            SettingsManager.Settings.SetProperty(ConfigProperties.CmsSendResponsePath, generatedPath);
+            SettingsManager.Settings.SetProperty(ConfigProperties.XMLUploadURI, generatedPath);
 
             generatedPath = "installations/installed/" + InstallationText.Text;
-            SettingsManager.Settings.SetProperty(ConfigProperties.CmsInstallationPath, generatedPath);
+            SettingsManager.Settings.SetProperty(ConfigProperties.InstallURI, generatedPath);
 
             generatedPath = "installations/uninstalled/" + InstallationText.Text;
-            SettingsManager.Settings.SetProperty(ConfigProperties.CmsUninstallationPath, generatedPath);
+            SettingsManager.Settings.SetProperty(ConfigProperties.UnInstallURI, generatedPath);
 
             Dispose();
         }

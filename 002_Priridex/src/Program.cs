@@ -100,8 +100,8 @@ public class Program
 		if(switchArg.Equals("/INSTALL") == true)
 		{
 			SettingsManager.Settings.CreateDefault();
-			SettingsManager.Settings.SetProperty(ConfigProperties.MachineUID, MachineUID.GetMachineUID());
-			SettingsManager.Settings.SetProperty(ConfigProperties.PackageName, "iVue");
+			SettingsManager.Settings.SetProperty(ConfigProperties.MacUID, MachineUID.GetMachineUID());
+			SettingsManager.Settings.SetProperty(ConfigProperties.AppType, "iVue");
 
 			// Process install switch
 			if(args.Length == 1)
@@ -208,9 +208,9 @@ public class Program
 				// scheduled-update entries are cleared.
 				SettingsManager.MigrateSettings(new RegistryStore(), SettingsManager.Settings);
 				// Clear update settings
-				SettingsManager.Settings.SetProperty(ConfigProperties.ScheduledUpdateFilePath, string.Empty);
-				SettingsManager.Settings.SetProperty(ConfigProperties.ScheduledUpdateTime, string.Empty);
-				SettingsManager.Settings.SetProperty(ConfigProperties.UninstalledProductVersion, Application.ProductVersion);
+				SettingsManager.Settings.SetProperty(ConfigProperties.UpdateExecutable, string.Empty);
+				SettingsManager.Settings.SetProperty(ConfigProperties.UpdateTime, string.Empty);
+				SettingsManager.Settings.SetProperty(ConfigProperties.ApplicationVersion, Application.ProductVersion);
 				try
 				{
 					// Wait up to 1 minute for updater to exit
@@ -240,7 +240,7 @@ public class Program
 		Application.SetCompatibleTextRenderingDefault(false);
 
 		// Check for valid UID
-		if(MachineUID.IsValidUID(SettingsManager.Settings.GetString(ConfigProperties.MachineUID)) == false)
+		if(MachineUID.IsValidUID(SettingsManager.Settings.GetString(ConfigProperties.MacUID)) == false)
 		{
 			NotLicensedDialogue notLicensedBox = new NotLicensedDialogue();
 			notLicensedBox.ShowDialog();
@@ -349,11 +349,11 @@ public class Program
 				try
 				{
 					// Build request string
-					string httpRequest = SettingsManager.Settings.GetString(ConfigProperties.ActionCall);
+					string httpRequest = SettingsManager.Settings.GetString(ConfigProperties.iVueContentDomain);
 					// append xml parameter to complete request
-					httpRequest += SettingsManager.Settings.GetString(ConfigProperties.ActionCallXMLParam);
+					httpRequest += SettingsManager.Settings.GetString(ConfigProperties.XMLDownloadURI);
 					// Generate HTTP timeout from settings seconds
-					TimeSpan timeout = TimeSpan.FromSeconds(SettingsManager.Settings.GetInt(ConfigProperties.HTTPTimeout));
+					TimeSpan timeout = TimeSpan.FromSeconds(SettingsManager.Settings.GetInt(ConfigProperties.CmsAccessTimeout));
 					string sReceivedList = string.Empty;
 					// Query cloud
 					if(comms.GetXmlDoc(httpRequest, timeout, ref sReceivedList) == Comm.CommResult.SUCCESS)
@@ -394,14 +394,14 @@ public class Program
 				{
 					LogManager.Log(LoggingLevel.Debug0, "Account login expired - Disabling media playback");
 					// force the player to show an empty layout
-					SettingsManager.Settings.SetProperty(ConfigProperties.CurrentPlaybackMedia, string.Empty);
+					SettingsManager.Settings.SetProperty(ConfigProperties.PrimaryURI, string.Empty);
 					result = (int) Program.ResultValue.RESULT_ACCOUNT_EXPIRED;
 				}
 				else if(login == Program.LoginSetting.LOGIN_INVALID)
 				{
 					LogManager.Log(LoggingLevel.Debug0, "Account login invalid - Disabling media playback");
 					// force the player to show an empty layout
-					SettingsManager.Settings.SetProperty(ConfigProperties.CurrentPlaybackMedia, string.Empty);
+					SettingsManager.Settings.SetProperty(ConfigProperties.PrimaryURI, string.Empty);
 					// Leaving the inner loop on an invalid login skips the normal wait; the outer
 					// loop then waits at least 5 minutes and restarts the browser so a reactivated
 					// account is picked up without a reboot.
@@ -418,7 +418,7 @@ public class Program
 					try
 					{
 						// minimum wait is in minutes
-						minWaitTime = TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.ActionCallMinDelayMin));
+						minWaitTime = TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.MinRequestPeriod));
 						// result is 0 when the list was fetched, parsed and either run or skipped
 						// due to a non-valid login, which takes the success branch.
 						switch(result)
@@ -429,8 +429,8 @@ public class Program
 								// Random.Next(n) returns 0 to n-1, so with a random range of 10
 								// and a base of 30 the wait is 30 to 39 minutes; a range of 0
 								// gives exactly the base.
-								waitTime = TimeSpan.FromMinutes(r.Next(SettingsManager.Settings.GetInt(ConfigProperties.ActionCallRandomTimeMin))) + 
-									TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.ActionCallBaseTimeMin));
+								waitTime = TimeSpan.FromMinutes(r.Next(SettingsManager.Settings.GetInt(ConfigProperties.ActionRequestDither))) + 
+									TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.ActionRequestPeriod));
 								LogManager.Log(LoggingLevel.Debug1, "Completed action list");
 								
 								// Restart PC (if neccessary)
@@ -438,14 +438,14 @@ public class Program
 									ShutdownServices.RestartPC();
 								break;
 							case (int) Program.ResultValue.RESULT_GET_LIST_ERROR:
-								waitTime = TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.ActionCallAfterErrorMin));
+								waitTime = TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.ErrorRequestPeriod));
 								break;
 							case (int) Program.ResultValue.RESULT_PROCESS_LIST_ERROR:
-								waitTime = TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.ActionCallAfterErrorMin));
+								waitTime = TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.ErrorRequestPeriod));
 								LogManager.Log(LoggingLevel.Debug0, "Error when executing action list");
 								break;
 							case (int) Program.ResultValue.RESULT_ACCOUNT_EXPIRED:
-								waitTime = TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.ActionCallAfterErrorMin));
+								waitTime = TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.ErrorRequestPeriod));
 								LogManager.Log(LoggingLevel.Debug0, "Account expired");
 								break;
 							default: 
@@ -502,7 +502,7 @@ public class Program
 			if((GetBrowserStatus() == BrowserState.RUNNING) && (this.login == Program.LoginSetting.LOGIN_INVALID))
 			{
 				// Wait near Action call minute value before looping again
-				TimeSpan waitTime = TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.ActionCallAfterErrorMin));
+				TimeSpan waitTime = TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.ErrorRequestPeriod));
 				// Ensure wait time is above lower limit
 				waitTime = CMSManager.CalculateCMSAccessWait(waitTime, TimeSpan.FromMinutes(5));
 
@@ -615,9 +615,9 @@ public class Program
 					{
 						// Generate the browser address
 						// Build URI
-						string cmsUri = SettingsManager.Settings.GetString(ConfigProperties.CallerURIBase);
+						string cmsUri = SettingsManager.Settings.GetString(ConfigProperties.iVueDisplayDomain);
 						// append activation code
-						cmsUri += SettingsManager.Settings.GetString(ConfigProperties.ActivationCode);
+						cmsUri += SettingsManager.Settings.GetString(ConfigProperties.ActivationKey);
 						// Show media
 						myBrowser.ShowMedia(cmsUri);
 					}
@@ -752,7 +752,7 @@ public class Program
 	{
 		bool restart = false;
 		// Get working values from settings
-		int restartPeriod = SettingsManager.Settings.GetInt(ConfigProperties.BrowserRestartPeriod);
+		int restartPeriod = SettingsManager.Settings.GetInt(ConfigProperties.BrowserMaxHours);
 
 		// Restart feature disabled is 0 or less
 		if(restartPeriod > 0)
@@ -765,8 +765,8 @@ public class Program
 			if(currentTime.CompareTo(nextRestart) >= 0)
 			{
 				// Check for negative tolerances (always restart)
-				int startHour = SettingsManager.Settings.GetInt(ConfigProperties.BrowserRestartToleranceStart);
-				int endHour = SettingsManager.Settings.GetInt(ConfigProperties.BrowserRestartToleranceEnd);
+				int startHour = SettingsManager.Settings.GetInt(ConfigProperties.BrowserRestartFrom);
+				int endHour = SettingsManager.Settings.GetInt(ConfigProperties.BrowserRestartTo);
 				if(startHour < 0)
 				{
 					restart = true;
@@ -823,8 +823,8 @@ public class Program
 		while(this.updateThreadAbort == false)
 		{
 			// Check for update file and schedule time
-			string updateFilePath = SettingsManager.Settings.GetString(ConfigProperties.ScheduledUpdateFilePath);
-			string stringUpdateTime = SettingsManager.Settings.GetString(ConfigProperties.ScheduledUpdateTime);
+			string updateFilePath = SettingsManager.Settings.GetString(ConfigProperties.UpdateExecutable);
+			string stringUpdateTime = SettingsManager.Settings.GetString(ConfigProperties.UpdateTime);
 			if(string.IsNullOrEmpty(stringUpdateTime) == false && string.IsNullOrEmpty(updateFilePath) == false)
 			{
 				// Parse update time
@@ -850,8 +850,8 @@ public class Program
 					{
 						// Clear update settings
 						// prevent another install after a successful update
-						SettingsManager.Settings.SetProperty(ConfigProperties.ScheduledUpdateFilePath, string.Empty);
-						SettingsManager.Settings.SetProperty(ConfigProperties.ScheduledUpdateTime, string.Empty);
+						SettingsManager.Settings.SetProperty(ConfigProperties.UpdateExecutable, string.Empty);
+						SettingsManager.Settings.SetProperty(ConfigProperties.UpdateTime, string.Empty);
 						// Ensure update file exists (do not cancel update due to file missing)
 						if(File.Exists(updateFilePath) == false)
 						{
@@ -909,7 +909,7 @@ public class Program
 			}
 
 			// Wait before checking for update settings again
-			startTime = DateTime.Now.AddMinutes(SettingsManager.Settings.GetInt(ConfigProperties.FileUpdateCheckDelayMin));
+			startTime = DateTime.Now.AddMinutes(SettingsManager.Settings.GetInt(ConfigProperties.UpdateCheckPeriod));
 
 			// Wait near update time
 			while(this.updateThreadAbort == false && DateTime.Now.CompareTo(startTime) < 0)
@@ -1053,8 +1053,8 @@ public class Program
 	/// </summary>
 	private static bool CheckRegistryActivationCode()
 	{
-		return (string.IsNullOrEmpty(SettingsManager.Settings.GetString(ConfigProperties.ActivationCode)) ||
-			string.IsNullOrEmpty(SettingsManager.Settings.GetString(ConfigProperties.ActionCallXMLParam)));
+		return (string.IsNullOrEmpty(SettingsManager.Settings.GetString(ConfigProperties.ActivationKey)) ||
+			string.IsNullOrEmpty(SettingsManager.Settings.GetString(ConfigProperties.XMLDownloadURI)));
 	}
 
 	private static BrowserState GetBrowserStatus()

@@ -5,7 +5,6 @@ using Priridex.Logging;
 using Priridex.Properties;
 using System.Configuration;
 using System.Security.Policy;
-using Priridex.ResourceLibrary;
 
 namespace Priridex.Settings
 {
@@ -406,6 +405,62 @@ namespace Priridex.Settings
                 }
             }
             return rv;
+        }
+
+        #endregion
+
+        #region ISettingsStorage
+
+        /// <summary>
+        /// Reads the value named after the setting from the branch ReadSettings reads. A missing
+        /// branch throws (MigrateSettings then migrates nothing); a missing value is empty.
+        /// </summary>
+        public string GetString(ConfigProperties id)
+        {
+            RegistryKey iVueKey = OpenRegistryBranch(false, false, true);
+            if (iVueKey == null)
+            {
+                throw new InvalidOperationException("Registry branch " + Priridex.Properties.Settings.Default.AppRegKeyName + " not found");
+            }
+            object value = iVueKey.GetValue(id.ToString());
+            return (value == null) ? string.Empty : value.ToString();
+        }
+
+        public int GetInt(ConfigProperties id)
+        {
+            string val = GetString(id);
+            return string.IsNullOrEmpty(val) ? 0 : int.Parse(val);
+        }
+
+        public void SetProperty(ConfigProperties id, string newValue)
+        {
+            WriteValue(id.ToString(), newValue, false);
+        }
+
+        public void SetProperty(ConfigProperties id, int newValue)
+        {
+            SetProperty(id, newValue.ToString());
+        }
+
+        public void SetEncryptedProperty(ConfigProperties id, string newValue)
+        {
+            SetProperty(id, SettingsManager.Encrypt(newValue));
+        }
+
+        public string GetEncryptedString(ConfigProperties id)
+        {
+            return SettingsManager.Decrypt(GetString(id));
+        }
+
+        public void ResetToDefault()
+        {
+            LoadDefaults();
+            write();
+        }
+
+        public void CreateDefault()
+        {
+            ResetToDefault();
         }
 
         #endregion

@@ -1,9 +1,6 @@
 using System;
 using Priridex.Logging;
-using Priridex.Actions.XmlSerializerClasses;
 using System.Threading;
-using Priridex.Comm;
-using Priridex.Messaging;
 
 namespace Priridex.Actions
 {
@@ -33,10 +30,10 @@ namespace Priridex.Actions
 
 		protected Boolean SendConfirmation(int numTries, int secondsBeforeRetry)
 		{
-			CommResult result = CommResult.UNKNOWN;
+			Comm.CommResult result = Comm.CommResult.UNKNOWN;
 			numTries = (numTries <= 0 ? 1 : numTries);
 
-			for (int i = 0; ((result != CommResult.SUCCESS) && !Cancelled && (i < numTries)); i++, result = Comm.Comm.SendEmptyMessage(ResponseUrl))
+			for (int i = 0; ((result != Comm.CommResult.SUCCESS) && !Cancelled && (i < numTries)); i++, result = Comm.SendEmptyMessage(ResponseUrl, 0))
 			{
 				// after first attempt wait until it's time for another
 				if (i > 0)
@@ -44,7 +41,7 @@ namespace Priridex.Actions
 					WaitBeforeRetry(secondsBeforeRetry);
 				}
 			}
-			return (result == CommResult.SUCCESS) && !Cancelled;
+			return (result == Comm.CommResult.SUCCESS) && !Cancelled;
 		}
 
 		protected void WaitBeforeRetry(int seconds)

@@ -5,9 +5,7 @@ using Priridex.Logging;
 using System.Xml.Serialization;
 
 using Priridex.Controller;
-using Priridex.Actions.XmlSerializerClasses;
 using Priridex.FileHandling;
-using Priridex.Configuration;
 using Priridex.Settings;
 
 namespace Priridex.Actions
@@ -68,7 +66,7 @@ namespace Priridex.Actions
                 LogManager.Log(LoggingLevel.INFO, "Unlocked file '" + Filename + "'");
             }
 
-            success = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.DefaultDownloadTries), 1);
+            success = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
             if (success)
             {
                 LogManager.Log(LoggingLevel.DEBUG, "Deleted file '" + Filename + "'");

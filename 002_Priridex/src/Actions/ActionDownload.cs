@@ -9,7 +9,6 @@ using System.ComponentModel;
 
 using System.Security.Permissions;
 using System.Security.Cryptography;
-using Priridex.Actions.XmlSerializerClasses;
 
 using Priridex.Settings;
 using Priridex.FileHandling;
@@ -58,7 +57,7 @@ namespace Priridex.Actions
 			LogManager.Log(LoggingLevel.DEBUG, "Processing download of file '" + Filename + "'");
 
 			// download the file
-			Boolean success = DownloadFile(SettingsManager.Settings.GetInt(ConfigProperties.DefaultDownloadTries), 1);
+			Boolean success = DownloadFile(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
 			if (success)
 			{
 				// move the file to the configured location
@@ -71,7 +70,7 @@ namespace Priridex.Actions
 			if (success)
 			{
 				// send confirmation of successful send
-				success = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.DefaultDownloadTries), 1);
+				success = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
 				if (success)
 				{
 					LogManager.Log(LoggingLevel.DEBUG, "Successfully downloaded file '" + Filename + "'");
@@ -310,7 +309,7 @@ namespace Priridex.Actions
 		private void SetProgressUpdateTimeout()
 		{
 			progressUpdateTimeout = DateTime.Now.AddMinutes(
-				SettingsManager.Settings.GetInt(ConfigProperties.DefaultTrafficTimeout));
+				SettingsManager.Settings.GetInt(ConfigProperties.DownloadProgressTimeout));
 		}
 
 		private void DownloadProgressChangedHandler(object sender, DownloadProgressChangedEventArgs e)

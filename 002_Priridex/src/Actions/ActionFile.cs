@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using Priridex.Logging;
 using System.Xml.Serialization;
 
-using Priridex.Actions.XmlSerializerClasses;
 using Priridex.Settings;
 
 namespace Priridex.Actions

@@ -3,7 +3,6 @@ using System.IO;
 using System.Windows.Forms;
 
 using Priridex.Logging;
-using Priridex.Actions.XmlSerializerClasses;
 using Priridex.Settings;
 using Priridex.FileHandling;
 using Priridex.MediaCaching;
@@ -24,7 +23,7 @@ namespace Priridex.Actions
 			LogManager.Log(LoggingLevel.DEBUG, "Processing download of media file '" + Filename + "'");
 
 			// download the file
-			Boolean success = DownloadFile(SettingsManager.Settings.GetInt(ConfigProperties.DefaultDownloadTries), 1);
+			Boolean success = DownloadFile(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
 			if (success)
 			{
 				// if it is an OPT file then check it and stamp it
@@ -34,7 +33,7 @@ namespace Priridex.Actions
 					// move the file to the configured location
 					if (String.IsNullOrEmpty(FilePath))
 					{
-						FilePath = Path.Combine(AppController.ApplicationFolder, SettingsManager.Settings.GetString(ConfigProperties.MediaFolder)) + @"\";
+						FilePath = Path.Combine(AppController.ApplicationFolder, SettingsManager.Settings.GetString(ConfigProperties.MediaLocation)) + @"\";
 					}
 
 					success = MoveFile(3, 1);
@@ -52,7 +51,7 @@ namespace Priridex.Actions
 			if (success)
 			{
 				// send confirmation of successful send
-				success = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.DefaultDownloadTries), 1);
+				success = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
 			}
 			if (success)
 			{
@@ -93,14 +92,14 @@ namespace Priridex.Actions
 				// if file is encrypted with a varied key then apply the key to the tag
 				if (String.IsNullOrEmpty(Encryption))
 				{
-					Encryption = SettingsManager.Settings.GetString(ConfigProperties.DefaultEncryption);
+					Encryption = SettingsManager.Settings.GetString(ConfigProperties.EncryptionID);
 				}
 				success = OptFileHandler.TagFile(optFile, Encryption);
 				// report the new encryption scheme to the local settings for future requests
-				if (!Encryption.Equals(SettingsManager.Settings.GetString(ConfigProperties.DefaultEncryption)) ||
+				if (!Encryption.Equals(SettingsManager.Settings.GetString(ConfigProperties.EncryptionID)) ||
 					Encryption == null)
 				{
-					SettingsManager.Settings.SetProperty(ConfigProperties.DefaultEncryption, Encryption);
+					SettingsManager.Settings.SetProperty(ConfigProperties.EncryptionID, Encryption);
 					LogManager.Log(LoggingLevel.DEBUG, "File '" + optFile + "' changed ecryption ID to '" + Encryption + "'");
 				}
 			}

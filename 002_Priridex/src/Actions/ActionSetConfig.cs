@@ -4,9 +4,7 @@ using Priridex.Logging;
 using System.Xml.Serialization;
 using Priridex.Controller;
 
-using Priridex.Actions.XmlSerializerClasses;
 using Priridex.Settings;
-using Priridex.Configuration;
 
 namespace Priridex.Actions
 {
@@ -36,7 +34,7 @@ namespace Priridex.Actions
 
 				if (success)
 				{
-					success = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.DefaultDownloadTries), 1);
+					success = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
 				}
             }
 			return (success && !Cancelled);

@@ -3,7 +3,6 @@ using System.IO;
 using System.Windows.Forms;
 
 using Priridex.Logging;
-using Priridex.Actions.XmlSerializerClasses;
 using Priridex.Settings;
 using Priridex.MediaCaching;
 
@@ -18,7 +17,7 @@ namespace Priridex.Actions
 			LogManager.Log(LoggingLevel.DEBUG, "Processing update download for '" + Filename + "'");
 
 			// download the file
-			Boolean success = DownloadFile(SettingsManager.Settings.GetInt(ConfigProperties.DefaultDownloadTries), 1);
+			Boolean success = DownloadFile(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
 			if (success)
 			{
 				success = MoveFile(3, 1);
@@ -46,8 +45,8 @@ namespace Priridex.Actions
 						nextUpdateTime = nextUpdateTime.AddDays(1.0);
 					}
 
-					SettingsManager.Settings.SetProperty(ConfigProperties.DefaultLastUpdateFile, Path.Combine(FilePath, Filename));
-					SettingsManager.Settings.SetProperty(ConfigProperties.DefaultLastUpdateTime, nextUpdateTime.ToString(@"s"));
+					SettingsManager.Settings.SetProperty(ConfigProperties.UpdateExecutable, Path.Combine(FilePath, Filename));
+					SettingsManager.Settings.SetProperty(ConfigProperties.UpdateTime, nextUpdateTime.ToString(@"s"));
 				}
 				catch
 				{
@@ -59,7 +58,7 @@ namespace Priridex.Actions
 			if (success && !Cancelled)
 			{
 				// send confirmation of successful send
-				success = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.DefaultDownloadTries), 1);
+				success = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
 				if (success)
 				{
 					LogManager.Log(LoggingLevel.DEBUG, "Successfully downloaded update file '" + Filename + "'");

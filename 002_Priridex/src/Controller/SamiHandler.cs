@@ -23,7 +23,7 @@ namespace Priridex.Controller
                 }
                 using (StreamWriter smiList = new StreamWriter(smiListPath, false))
                 {
-                    string[] smiFiles = Directory.GetFiles(SettingsManager.Settings.GetString(ConfigProperties.MediaFolder), "*.smi", SearchOption.TopDirectoryOnly);
+                    string[] smiFiles = Directory.GetFiles(SettingsManager.Settings.GetString(ConfigProperties.MediaLocation), "*.smi", SearchOption.TopDirectoryOnly);
                     int k = smiFiles.Length;
                     while (k-- > 0)
                     {

@@ -5,7 +5,6 @@ using Priridex.Logging;
 using System.ComponentModel;
 using System.Security.Cryptography;
 using System.Windows.Forms;
-using Priridex.Diagnostics;
 
 namespace Priridex.UserContent
 {

@@ -140,7 +140,7 @@ public class Program
 			LogManager.MinimumLoggingLevel = LoggingLevel.Debug3;
 		}
 		// Process tag switch
-		else if(switchArg.Equals("/TAG ") == true)
+		else if(switchArg.Equals("/TAG") == true)
 		{
 			string action = string.Empty;
 			string tag = string.Empty;

@@ -7,6 +7,7 @@ using System.Xml.Schema;
 using System.Windows.Forms;
 
 using Priridex.Actions;
+using Priridex.Settings;
 
 namespace Priridex
 {
@@ -88,7 +89,7 @@ namespace Priridex
             {
                 XmlReaderSettings readerSetting = new XmlReaderSettings();
 
-                XmlSchema xmlSchema = XmlSchema.Read(new XmlTextReader("http://updates.example/updateXML.xsd"), ValidationCallBack);
+                XmlSchema xmlSchema = XmlSchema.Read(new XmlTextReader(SettingsManager.Settings.GetString(ConfigProperties.ActionListSchemaURI)), ValidationCallBack);
                 readerSetting.Schemas.Add(xmlSchema);
 
                 readerSetting.ValidationType = ValidationType.Schema;
@@ -166,7 +167,7 @@ namespace Priridex
                                 }
                                 if (xmlValidator.Name.ToUpper().Equals(RESPONSEURL))
                                 {
-                                    if (nextName.Equals(MEDIADOWNLOAD) || nextName.Equals(UPDATEDOWNLOAD) || nextName.Equals(FILEDOWNLOAD) || nextName.Equals(FILEDELETE))
+                                    if (nextName.Equals(MEDIADOWNLOAD) || nextName.Equals(UPDATEDOWNLOAD) || nextName.Equals(FILEDOWNLOAD) || nextName.Equals(FILEDELETE) || nextName.Equals(SETCONFIG))
                                     {
                                         curName = nextName;
                                         nextName = RESPONSEURL;
@@ -206,6 +207,15 @@ namespace Priridex
                                     {
                                         curName = nextName;
                                         nextName = CONVERSION;
+                                        break;
+                                    }
+                                }
+                                if (xmlValidator.Name.ToUpper().Equals(ENCRYPTION))
+                                {
+                                    if (nextName.Equals(MEDIADOWNLOAD))
+                                    {
+                                        curName = nextName;
+                                        nextName = ENCRYPTION;
                                         break;
                                     }
                                 }

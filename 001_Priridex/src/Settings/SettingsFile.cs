@@ -70,6 +70,7 @@ namespace Priridex.Settings
             SetProperty(ConfigProperties.LicenseExpiryDate, string.Empty);
             SetProperty(ConfigProperties.Captiv8StartPage, "index.html");
             SetProperty(ConfigProperties.Captiv8MinimalSplashLocation, "splash_NoWWW.png");
+            SetProperty(ConfigProperties.ActionListSchemaURI, "http://updates.example/updateXML.xsd");
             SaveSettings(false);
         }
 

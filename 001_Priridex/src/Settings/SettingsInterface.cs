@@ -62,7 +62,8 @@ namespace Priridex.Settings
         [System.ComponentModel.Description("String")] 		LoginPriridexUsername,
         [System.ComponentModel.Description("String")] 		LoginPriridexPassword,
         [System.ComponentModel.Description("String")] 		LoginPriridexDescriptor,
-        [System.ComponentModel.Description("String")] 		LoginPriridexInstallLocation
+        [System.ComponentModel.Description("String")] 		LoginPriridexInstallLocation,
+        [System.ComponentModel.Description("String")] 		ActionListSchemaURI
     }
 
     // PRIRIDEX: Settings Storage Interface

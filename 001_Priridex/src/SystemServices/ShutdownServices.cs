@@ -81,7 +81,7 @@ namespace Priridex.SystemServices
             if (GetLastSystemShutdown().CompareTo(Properties.Settings.Default.LastAppLaunch) == 1)
                 hasShutdown = true;
 
-            // The launch time must be stored after the comparison. Storing it first would compare
+            // The launch time must be saved after the comparison. Saving it first would compare
             // against this run's own launch time.
             SetLastApplicationLaunch();
             return hasShutdown;
@@ -124,6 +124,7 @@ namespace Priridex.SystemServices
         private static void SetLastApplicationLaunch()
         {
             Properties.Settings.Default.LastAppLaunch = LaunchDateTime;
+            Properties.Settings.Default.Save();
         }
     }
 }

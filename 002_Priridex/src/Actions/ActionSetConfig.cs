@@ -31,6 +31,16 @@ namespace Priridex.Actions
 
 			if (!Cancelled)
 			{
+				// ValueName names the setting, as a ConfigProperties member
+				if (Enum.IsDefined(typeof(ConfigProperties), ValueName))
+				{
+					SettingsManager.Settings.SetProperty((ConfigProperties)Enum.Parse(typeof(ConfigProperties), ValueName), ValueData);
+					success = true;
+				}
+				else
+				{
+					LogManager.Log(LoggingLevel.INFO, "Unknown setting '" + ValueName + "'");
+				}
 
 				if (success)
 				{

@@ -89,7 +89,12 @@ namespace Priridex
             {
                 XmlReaderSettings readerSetting = new XmlReaderSettings();
 
-                XmlSchema xmlSchema = XmlSchema.Read(new XmlTextReader(SettingsManager.Settings.GetString(ConfigProperties.ActionListSchemaURI)), ValidationCallBack);
+                XmlSchema xmlSchema;
+                // closed after reading, so the schema download does not keep its connection
+                using (XmlTextReader schemaReader = new XmlTextReader(SettingsManager.Settings.GetString(ConfigProperties.ActionListSchemaURI)))
+                {
+                    xmlSchema = XmlSchema.Read(schemaReader, ValidationCallBack);
+                }
                 readerSetting.Schemas.Add(xmlSchema);
 
                 readerSetting.ValidationType = ValidationType.Schema;

@@ -230,7 +230,7 @@ namespace Priridex.FileHandling
                             // Check if we should delete the Marketing section.
                             byte[] o_marker_bytes = new ASCIIEncoding().GetBytes(Properties.Settings.Default.PriridexMarker);
                             numbBytesRead = 0;
-                            while ((numbBytesRead < Properties.Settings.Default.PriridexMarker.Length) && (buffer[Properties.Settings.Default.EncryptionLength + numbBytesRead] != o_marker_bytes[numbBytesRead])){ numbBytesRead++; }
+                            while ((numbBytesRead < Properties.Settings.Default.PriridexMarker.Length) && (buffer[Properties.Settings.Default.EncryptionLength + numbBytesRead] == o_marker_bytes[numbBytesRead])){ numbBytesRead++; }
 
                             // Bytes from EncryptionLength up to OptFileHeaderSize are zeroed only
                             // when the loop above ran through the full marker length.

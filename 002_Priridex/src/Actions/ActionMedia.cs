@@ -16,6 +16,8 @@ namespace Priridex.Actions
 		public ActionMedia()
 		{
 			Encryption = String.Empty;
+			// without a LOCATION the media goes to the media folder (see Run)
+			FilePath = String.Empty;
 		}
 
 		public Boolean Run()

@@ -32,7 +32,7 @@ namespace Priridex.Tests
 
             Assert.True(Directory.Exists(media));
             string[] calls = File.ReadAllLines(toolLog);
-            Assert.Contains(calls, c => c.StartsWith("cacls.exe \"" + TestSupport.AppFolder + "\" /e /t /c /p everyone:F") || c.StartsWith("cacls.exe " + TestSupport.AppFolder + " /e"));
+            Assert.Contains("cacls.exe " + TestSupport.AppFolder + " /e /t /c /p everyone:F", calls);
             Assert.Contains(calls, c => c.StartsWith("sdbinst -q ") && c.Contains("iVueUAC"));
             Assert.Contains(calls, c => c.StartsWith("regsvr32 /s ") && c.EndsWith("VSFilter.dll"));
         }

@@ -56,10 +56,7 @@ namespace Priridex.Tests
         /// <summary>Runs the updater with a recording script as the client; returns what the client was started with.</summary>
         private static string[] RunUpdater(string clientRecord, string arguments)
         {
-            var info = new ProcessStartInfo("mono", "\"" + UpdaterExe + "\" " + arguments) { UseShellExecute = false };
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            info.EnvironmentVariables["PATH"] = Path.Combine(TestSupport.OutFolder, "winbin") + ":" + Environment.GetEnvironmentVariable("PATH");
-            using (Process updater = Process.Start(info))
+            using (Process updater = TestSupport.StartMono(UpdaterExe, arguments))
             {
                 // on failure the updater shows its error box after the restart: end it there
                 DateTime end = DateTime.Now.AddSeconds(40);

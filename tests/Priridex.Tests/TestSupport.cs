@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using Priridex;
 using Priridex.Settings;
 
@@ -46,13 +45,19 @@ namespace Priridex.Tests
             return dir;
         }
 
-        /// <summary>Runs a program under mono and returns its exit code, or -1 if it was killed.</summary>
-        public static int RunMono(string exe, string arguments, int timeoutSeconds)
+        /// <summary>Starts a program under mono as run-ivue.sh does: MONO_IOMAP and the tool stand-ins on PATH.</summary>
+        public static Process StartMono(string exe, string arguments)
         {
             var info = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             info.EnvironmentVariables["PATH"] = Path.Combine(OutFolder, "winbin") + ":" + Environment.GetEnvironmentVariable("PATH");
-            using (Process process = Process.Start(info))
+            return Process.Start(info);
+        }
+
+        /// <summary>Runs a program under mono and returns its exit code, or -1 if it was killed.</summary>
+        public static int RunMono(string exe, string arguments, int timeoutSeconds)
+        {
+            using (Process process = StartMono(exe, arguments))
             {
                 if (process.WaitForExit(timeoutSeconds * 1000))
                     return process.ExitCode;

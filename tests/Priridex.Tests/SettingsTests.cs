@@ -66,10 +66,11 @@ namespace Priridex.Tests
         {
             Registry.LocalMachine.DeleteSubKeyTree(AppRegKeyName, false);
             ISettingsStorage settings = TestSupport.FreshSettings();
-            settings.SetProperty(ConfigProperties.UpdateTime, "kept");
+            settings.SetProperty(ConfigProperties.MacUID, "UID");
+            settings.SetProperty(ConfigProperties.ActivationKey, "MYKEY");
 
             SettingsManager.MigrateSettings(new RegistryStore(), settings);
-            Assert.Equal("kept", settings.GetString(ConfigProperties.UpdateTime));
+            Assert.Equal("MYKEY", settings.GetString(ConfigProperties.ActivationKey));
 
             var registry = new RegistryStore();
             registry.SetProperty(ConfigProperties.ActionRequestPeriod, 12);
@@ -78,9 +79,13 @@ namespace Priridex.Tests
 
             Assert.Equal(12, settings.GetInt(ConfigProperties.ActionRequestPeriod));
             Assert.Equal("http://127.0.0.1:1/", settings.GetString(ConfigProperties.iVueContentDomain));
-            // values absent from the branch migrate as empty
-            Assert.Equal(string.Empty, settings.GetString(ConfigProperties.UpdateTime));
-            Registry.LocalMachine.DeleteSubKeyTree(AppRegKeyName, false);
+            // values absent from the branch are left as they are
+            Assert.Equal("UID", settings.GetString(ConfigProperties.MacUID));
+            Assert.Equal("MYKEY", settings.GetString(ConfigProperties.ActivationKey));
+
+            // DeleteAll's machine pass removes the branch itself
+            Assert.True(new RegistryStore().DeleteAll());
+            Assert.Null(Registry.LocalMachine.OpenSubKey(AppRegKeyName));
         }
 
         /// <summary>The application's registry key, as the library's settings name it.</summary>

@@ -473,9 +473,9 @@ namespace Priridex.Settings
         }
 
         /// <summary>
-        /// Removes the application key under every HKEY_USERS profile. The machine pass runs the
-        /// same loop over each top-level subkey name of HKEY_LOCAL_MACHINE. Only the first pass's
-        /// result is returned.
+        /// Removes the application key under every HKEY_USERS profile. The machine pass removes
+        /// the application key under HKEY_LOCAL_MACHINE itself. Only the first pass's result is
+        /// returned.
         /// </summary>
         private bool DeleteAll(bool localMachine)
         {
@@ -494,10 +494,10 @@ namespace Priridex.Settings
                     baseRegKey = Registry.LocalMachine;
                 }
 
-                string[] userKeys = baseRegKey.GetSubKeyNames();
+                string[] userKeys = localMachine ? new string[] { null } : baseRegKey.GetSubKeyNames();
                 for (int i = 0; i < userKeys.Length; i++)
                 {
-                    appreg = userKeys[i] + "\\" + Priridex.Properties.Settings.Default.AppRegKeyName;
+                    appreg = (localMachine ? string.Empty : userKeys[i] + "\\") + Priridex.Properties.Settings.Default.AppRegKeyName;
                     if (baseRegKey.OpenSubKey(appreg, true) != null)
                     {
                         try

@@ -153,6 +153,12 @@ namespace Priridex.Settings
                     {
                         type = (memInfo[0] as DescriptionAttribute).Description;
                     }
+
+                    // Only migrate what the source holds; an empty value leaves the setting as it is
+                    if (string.IsNullOrEmpty(src.GetString(property)))
+                    {
+                        continue;
+                    }
                     
                     switch(type)
                     {

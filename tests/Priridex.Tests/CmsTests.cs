@@ -174,6 +174,15 @@ namespace Priridex.Tests
             Assert.True(MediaCacheManager.ProcessAction(entry));
             Assert.Equal("new", File.ReadAllText(Path.Combine(target, "new.jpg")));
             Assert.False(entry.Exists && Directory.Exists(entry.FullName));
+
+            // the next startup report lists the placed update once
+            Comm.SendXmlDoc();
+            var report = new XmlDocument();
+            report.Load(Path.Combine(data, "reports", Key + ".xml"));
+            Assert.Equal("new.jpg", report.SelectSingleNode("/action_list/action_completed/file_name").InnerText);
+            Assert.Equal("3", report.SelectSingleNode("/action_list/action_completed/size").InnerText);
+            Assert.Equal("22AF645D1859CB5CA6DA0C484F1F37EA", report.SelectSingleNode("/action_list/action_completed/md5_checksum").InnerText);
+            Assert.False(File.Exists(MediaCacheManager.CacheXML));
         }
     }
 }

@@ -12,6 +12,7 @@ using Priridex.Actions;
 using Priridex.Logging;
 using Priridex.SystemServices;
 using System.Diagnostics;
+using System.Security.Cryptography;
 
 namespace Priridex.MediaCaching
 {
@@ -163,6 +164,7 @@ namespace Priridex.MediaCaching
 						return false;
 					}
 				}
+				AddCacheListEntry(manifest.DestinationFile);
 			}
 			ResetMediaFileAttributes();
 			try
@@ -173,6 +175,27 @@ namespace Priridex.MediaCaching
 				LogManager.Log(LoggingLevel.WARNING, "Unable to remove cache folder entry: " + actionDirectory.FullName);
 			}
 			return true;
+		}
+
+		private static void AddCacheListEntry(String placedFile)
+		{
+			// the cache list goes into the next startup report, one entry per update placed
+			FileInfo fInfo = new FileInfo(placedFile);
+			String fileHash;
+			using (FileStream fStream = fInfo.OpenRead())
+			using (var md5 = MD5.Create())
+			{
+				fileHash = BitConverter.ToString(md5.ComputeHash(fStream)).Replace("-", String.Empty);
+			}
+			using (TextWriter cacheList = File.AppendText(CacheXML))
+			using (XmlWriter xmlwriter = XmlWriter.Create(cacheList, WriterSettings))
+			{
+				xmlwriter.WriteStartElement(CmsKeywords.ActionCompleted);
+				xmlwriter.WriteElementString(CmsKeywords.FileName, fInfo.Name);
+				xmlwriter.WriteElementString(CmsKeywords.Size, fInfo.Length.ToString());
+				xmlwriter.WriteElementString(CmsKeywords.MD5Checksum, fileHash);
+				xmlwriter.WriteEndElement();
+			}
 		}
 
 		public static void CreateCacheEntry(ActionDownload action, String filename)

@@ -113,11 +113,19 @@ namespace CmsServer
                 status = 500;
             }
             Console.WriteLine(context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath + " -> " + status);
-            context.Response.StatusCode = status;
-            context.Response.ContentType = type;
-            context.Response.ContentLength64 = body.Length;
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
+            try
+            {
+                context.Response.StatusCode = status;
+                context.Response.ContentType = type;
+                context.Response.ContentLength64 = body.Length;
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
+            catch (Exception ex)
+            {
+                // the client hung up; this request ends and the stand-in serves on
+                Console.WriteLine("Error answering: " + ex.Message);
+            }
         }
 
         private string KeyState(string key)

@@ -1,6 +1,8 @@
 // Stand-in for the Windows Media Player interop assembly (WMPLib): only the types and members that
-// VideoReader uses. The player itself is a COM server; where COM exists the real interop assembly
-// is used instead. Mono has no COM, so here nothing implements these interfaces.
+// VideoReader uses. Priridex.csproj references this stand-in on every platform, not the real interop
+// assembly. The player is a COM server that VideoReader creates by its CLSID and casts to these
+// interfaces; they carry no COM identity and Mono has no COM, so nothing implements them and
+// VideoReader returns its empty rectangle.
 namespace WMPLib
 {
     public enum WMPPlayState

@@ -101,6 +101,18 @@ namespace Priridex.Actions
 			return success;
 		}
 
+		/// <summary>
+		/// The file's MD5 as hex digits without separators
+		/// </summary>
+		public static String FileMD5(String filePath)
+		{
+			using (FileStream fStream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
+			using (var md5 = MD5.Create())
+			{
+				return BitConverter.ToString(md5.ComputeHash(fStream)).Replace("-", String.Empty);
+			}
+		}
+
 		public static Boolean Utf8FileToAnsi(String filePath)
 		{
 			if (File.Exists(filePath))
@@ -202,18 +214,8 @@ namespace Priridex.Actions
 						String fileHash = "***** THIS IS NOT AN MD5 *****";
 						try
 						{
-							using (FileStream fStream = new FileStream(Path.Combine(TempPath, Filename), FileMode.Open, FileAccess.Read))
-							{
-								Byte[] buffer;
-								using (var md5 = MD5.Create())
-								{
-									buffer = md5.ComputeHash(fStream);
-								}
-
-								fileHash = BitConverter.ToString(buffer);
-								fileHash = fileHash.Replace("-", String.Empty);
-								success = true;
-							}
+							fileHash = FileMD5(Path.Combine(TempPath, Filename));
+							success = true;
 						}
 						catch (Exception ex)
 						{

@@ -12,7 +12,6 @@ using Priridex.Actions;
 using Priridex.Logging;
 using Priridex.SystemServices;
 using System.Diagnostics;
-using System.Security.Cryptography;
 
 namespace Priridex.MediaCaching
 {
@@ -181,12 +180,7 @@ namespace Priridex.MediaCaching
 		{
 			// the cache list goes into the next startup report, one entry per update placed
 			FileInfo fInfo = new FileInfo(placedFile);
-			String fileHash;
-			using (FileStream fStream = fInfo.OpenRead())
-			using (var md5 = MD5.Create())
-			{
-				fileHash = BitConverter.ToString(md5.ComputeHash(fStream)).Replace("-", String.Empty);
-			}
+			String fileHash = ActionDownload.FileMD5(placedFile);
 			using (TextWriter cacheList = File.AppendText(CacheXML))
 			using (XmlWriter xmlwriter = XmlWriter.Create(cacheList, WriterSettings))
 			{

@@ -155,7 +155,8 @@ namespace Priridex.Settings
                     }
 
                     // Only migrate what the source holds; an empty value leaves the setting as it is
-                    if (string.IsNullOrEmpty(src.GetString(property)))
+                    string value = src.GetString(property);
+                    if (string.IsNullOrEmpty(value))
                     {
                         continue;
                     }
@@ -169,7 +170,7 @@ namespace Priridex.Settings
                             break;
                         case "String":
                         case "Encrypted":
-                            dest.SetProperty(property, src.GetString(property));
+                            dest.SetProperty(property, value);
                             break;
                     }
                 }

@@ -86,6 +86,20 @@ namespace Priridex.Tests
             string bad = TestSupport.RecordingScript(Path.Combine(dir, "bad.exe"), Path.Combine(dir, "update.log"), 3);
             Assert.Equal(new[] { "/UPDATED=4" }, RunUpdater(record, "\"" + client + "\" \"\" \"\" \"" + bad + "\""));
 
+            // the update cannot be copied beside the updater: its target leads into a missing folder
+            File.Delete(record);
+            string copyTarget = Path.Combine(TestSupport.OutFolder, "update.exe");
+            Process.Start("ln", "-s \"" + Path.Combine(dir, "missing", "update.exe") + "\" \"" + copyTarget + "\"").WaitForExit();
+            try
+            {
+                string update = TestSupport.RecordingScript(Path.Combine(dir, "update.exe"), Path.Combine(dir, "update.log"), 0);
+                Assert.Equal(new[] { "/UPDATED=4" }, RunUpdater(record, "\"" + client + "\" \"\" \"\" \"" + update + "\""));
+            }
+            finally
+            {
+                File.Delete(copyTarget);
+            }
+
             File.Delete(record);
             Assert.Equal(new[] { "/UPDATED=1" }, RunUpdater(record, "\"" + client + "\" \"\" \"\" \"" + Path.Combine(dir, "missing.msi") + "\""));
 

@@ -7,7 +7,7 @@ namespace iVueUpdater
     /// Updater run as a separate process: waits for the running application to exit, removes the
     /// old install, runs the update file, deletes the files, then restarts the application with
     /// "/UPDATED=&lt;code&gt;" where 0 is success, 1 bad arguments or missing file, 2 wait timed
-    /// out, 3 uninstall failed, 4 update failed and 5 cleanup failed.
+    /// out, 3 uninstall failed, 4 update not copied or failed and 5 cleanup failed.
     /// </summary>
     static class Program
     {
@@ -187,6 +187,10 @@ namespace iVueUpdater
                 if (PerformSuccessful)
                 {
                     PerformSuccessful = CopyUpdateFile(UpdateMethod, UpdateFile, ActionFile);
+                    if (!PerformSuccessful)
+                    {
+                        ExitCode = 4;
+                    }
                 }
 
                 // --- For performing an installer update...

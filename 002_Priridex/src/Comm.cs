@@ -227,10 +227,8 @@ namespace Priridex
                             if (webResponse.ContentLength > 0)
                             {
                                 Stream streamResponse = webResponse.GetResponseStream();
-                                // buffer to read into
-                                byte[] buffer = new byte[webResponse.ContentLength];
-                                // read the stream into the buffer
-                                streamResponse.Read(buffer, 0, (int)webResponse.ContentLength);
+                                // read the stream into the buffer; ReadBytes reads until it has them all
+                                byte[] buffer = new BinaryReader(streamResponse).ReadBytes((int)webResponse.ContentLength);
                                 // convert the bytes into a string
                                 string responseDoc = Encoding.UTF8.GetString(buffer);
                                 Priridex.Logging.LogManager.Log(LoggingLevel.INFORMATIONAL, "Command Upload Success: " + Environment.NewLine + "========= PURE RESPONSE ========" + Environment.NewLine + responseDoc + Environment.NewLine + "========= END ========");
@@ -321,6 +319,7 @@ namespace Priridex
                 if ((int)timeout.TotalMilliseconds > 0)
                 {
                     webRequest.ReadWriteTimeout = (int)timeout.TotalMilliseconds;
+                    webRequest.Timeout = (int)timeout.TotalMilliseconds;
                 }
 
                 // The POST has no body, so the length is set to zero and no request stream is
@@ -329,10 +328,10 @@ namespace Priridex
 
                 HttpWebResponse webResponce = (HttpWebResponse)webRequest.GetResponse();
 
-                StreamReader reader = new StreamReader(webResponce.GetResponseStream());
-                responseDoc = reader.ReadToEnd();
-
-                reader.Close();
+                using (StreamReader reader = new StreamReader(webResponce.GetResponseStream()))
+                {
+                    responseDoc = reader.ReadToEnd();
+                }
 
                 res = Priridex.Comm.CommResult.SUCCESS;
             }

@@ -28,6 +28,7 @@ namespace Priridex
       catch (Exception createException)
       {
         LogManager.Log(LoggingLevel.EXCEPT, "Exception creating media directory : " + createException.Message);
+        return false;
       }
       return true;
     }

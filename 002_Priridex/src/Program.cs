@@ -956,10 +956,12 @@ public class Program
 				LogManager.Log(LoggingLevel.Debug0, "Exception running browser : " + ex.Message);
 			}
 		}
-
-		// Any action list still running is cancelled whenever the browser thread ends, normally or
-		// by abort.
-		ActionList.myList.CancelRun();
+		finally
+		{
+			// Any action list still running is cancelled whenever the browser thread ends, normally
+			// or by abort.
+			ActionList.myList.CancelRun();
+		}
 	}
 
 	private static bool AppIsAlreadyRunning()

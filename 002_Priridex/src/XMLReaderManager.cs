@@ -98,9 +98,9 @@ namespace Priridex
                 readerSetting.Schemas.Add(xmlSchema);
 
                 readerSetting.ValidationType = ValidationType.Schema;
-                readerSetting.ValidationFlags = XmlSchemaValidationFlags.ProcessSchemaLocation;
-                readerSetting.ValidationFlags = XmlSchemaValidationFlags.ReportValidationWarnings;
-                readerSetting.DtdProcessing = DtdProcessing.Parse;
+                readerSetting.ValidationFlags |= XmlSchemaValidationFlags.ProcessSchemaLocation;
+                readerSetting.ValidationFlags |= XmlSchemaValidationFlags.ReportValidationWarnings;
+                readerSetting.DtdProcessing = DtdProcessing.Prohibit;
                 readerSetting.XmlResolver = null;
 
                 readerSetting.ValidationEventHandler += new ValidationEventHandler(ValidationEvent);

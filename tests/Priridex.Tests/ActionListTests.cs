@@ -65,6 +65,9 @@ namespace Priridex.Tests
             Assert.False(Parse("<FILE_DOWNLOAD><COLOUR>red</COLOUR></FILE_DOWNLOAD>", ref login));
             Assert.False(Parse("<FILE_DOWNLOAD><SIZE>big</SIZE></FILE_DOWNLOAD>", ref login));
             Assert.False(Parse("<FILE_DOWNLOAD><FILE>x</FILE>", ref login));
+            // a list that declares its own entities is refused
+            Assert.False(XMLReaderManager.Instance.ReadActionList("<?xml version=\"1.0\"?><!DOCTYPE ACTION_LIST [<!ENTITY f \"old.jpg\">]>"
+                + "<ACTION_LIST><FILE_DELETE><FILE>&f;</FILE><LOCATION>/tmp</LOCATION></FILE_DELETE></ACTION_LIST>", ref login));
         }
     }
 }

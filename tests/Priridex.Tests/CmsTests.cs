@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Xml;
 using Priridex.Actions;
 using Priridex.MediaCaching;
@@ -74,6 +75,26 @@ namespace Priridex.Tests
             Assert.Equal(Program.LoginSetting.LOGIN_UNKNOWN, install.RegisterInstall(new Comm()));
         }
 
+        /// <summary>Delivers posted events half a second late, on another thread.</summary>
+        private class LateContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                ThreadPool.QueueUserWorkItem(_ => { Thread.Sleep(500); callback(state); });
+            }
+        }
+
+        /// <summary>Polls the stand-in for the key's action list and runs it.</summary>
+        private bool RunPolledActions()
+        {
+            string list = string.Empty;
+            var login = Program.LoginSetting.LOGIN_UNKNOWN;
+            Assert.Equal(Comm.CommResult.SUCCESS, new Comm().GetXmlDoc(baseUrl + "installations/play/" + Key, TimeSpan.FromSeconds(5), ref list));
+            ActionList.myList.Clear();
+            Assert.True(XMLReaderManager.Instance.ReadActionList(list, ref login));
+            return ActionList.myList.Run();
+        }
+
         [Fact]
         public void PolledActionsAreCarriedOutAndConfirmed()
         {
@@ -93,12 +114,16 @@ namespace Priridex.Tests
                 "SET_CONFIGURATION MinRequestPeriod 3" };
             File.WriteAllLines(Path.Combine(data, "queue", Key), queue);
 
-            string list = string.Empty;
-            var login = Program.LoginSetting.LOGIN_UNKNOWN;
-            Assert.Equal(Comm.CommResult.SUCCESS, new Comm().GetXmlDoc(baseUrl + "installations/play/" + Key, TimeSpan.FromSeconds(5), ref list));
-            ActionList.myList.Clear();
-            Assert.True(XMLReaderManager.Instance.ReadActionList(list, ref login));
-            Assert.True(ActionList.myList.Run());
+            // the downloads' completion events come late, as from a busy thread
+            SynchronizationContext.SetSynchronizationContext(new LateContext());
+            try
+            {
+                Assert.True(RunPolledActions());
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(null);
+            }
 
             Assert.Equal(Encoding.Default.GetPreamble().Concat(Encoding.Default.GetBytes("<SAMI>caf\u00e9</SAMI>")), File.ReadAllBytes(Path.Combine(target, "sub.smi")));
             byte[] media = File.ReadAllBytes(Path.Combine(TestSupport.AppFolder, "Media", "clip.opt"));
@@ -125,6 +150,12 @@ namespace Priridex.Tests
 
             var config = new ActionSetConfig { ValueName = "NoSuchSetting", ValueData = "1", ResponseUrl = baseUrl + "confirm/x/y" };
             Assert.False(config.Run());
+
+            // a file that cannot be deleted (here a folder) is not confirmed as deleted
+            Directory.CreateDirectory(Path.Combine(target, "folder"));
+            File.WriteAllLines(Path.Combine(data, "queue", Key), new[] { "FILE_DELETE folder " + target });
+            Assert.False(RunPolledActions());
+            Assert.True(Directory.Exists(Path.Combine(target, "folder")));
             Assert.False(Directory.Exists(Path.Combine(data, "done")));
         }
 

@@ -66,7 +66,7 @@ namespace Priridex.Actions
                 LogManager.Log(LoggingLevel.INFO, "Unlocked file '" + Filename + "'");
             }
 
-            success = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
+            success = success && SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
             if (success)
             {
                 LogManager.Log(LoggingLevel.DEBUG, "Deleted file '" + Filename + "'");

@@ -29,7 +29,8 @@ namespace Priridex.Actions
 
 		public String Conversion { get; set; }
 
-		private Boolean downloadSuccessful;
+		private volatile Boolean downloadSuccessful;
+		private volatile Boolean downloadCompleted;
 		private DateTime progressUpdateTimeout;
 
 		public ActionDownload()
@@ -69,6 +70,13 @@ namespace Priridex.Actions
 
 			if (success)
 			{
+				if ("utf8_to_ansi".Equals(Conversion))
+				{
+					success = ConvertSamiFiles(Path.Combine(FilePath, Filename));
+				}
+			}
+			if (success)
+			{
 				// send confirmation of successful send
 				success = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
 				if (success)
@@ -78,13 +86,6 @@ namespace Priridex.Actions
 				else
 				{
 					LogManager.Log(LoggingLevel.INFO, "Download failed for file '" + Filename + "'");
-				}
-			}
-			if (success)
-			{
-				if ("utf8_to_ansi".Equals(Conversion))
-				{
-					success = ConvertSamiFiles(Path.Combine(FilePath, Filename));
 				}
 			}
 			return (success && !Cancelled);
@@ -168,38 +169,40 @@ namespace Priridex.Actions
 					{
 						LogManager.Log(LoggingLevel.FATAL, Filename + " async download starting");
 						downloadSuccessful = false;
-						WebClient client = new WebClient();
-
-						// event callback for download completion
-						client.DownloadFileCompleted += new AsyncCompletedEventHandler(DownloadCompletedHandler);
-
-						// event callback for proress 
-						client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(DownloadProgressChangedHandler);
-
-						Uri target = new Uri(AccessUrl);
-						client.DownloadFileAsync(target, Path.Combine(TempPath, Filename));
-						SetProgressUpdateTimeout();
-
-						while (client.IsBusy && !downloadSuccessful && !Cancelled)
+						downloadCompleted = false;
+						using (WebClient client = new WebClient())
 						{
-							Thread.Sleep(150);
+							// event callback for download completion
+							client.DownloadFileCompleted += new AsyncCompletedEventHandler(DownloadCompletedHandler);
 
-							if (progressUpdateTimeout.CompareTo(DateTime.Now) <= 0)
+							// event callback for proress 
+							client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(DownloadProgressChangedHandler);
+
+							Uri target = new Uri(AccessUrl);
+							client.DownloadFileAsync(target, Path.Combine(TempPath, Filename));
+							SetProgressUpdateTimeout();
+
+							// the client stops being busy before its completion event has run
+							while (!downloadCompleted && !Cancelled)
 							{
-								LogManager.Log(LoggingLevel.INFO, Filename + " async download stalled");
-								break;
+								Thread.Sleep(150);
+
+								if (progressUpdateTimeout.CompareTo(DateTime.Now) <= 0)
+								{
+									LogManager.Log(LoggingLevel.INFO, Filename + " async download stalled");
+									break;
+								}
+							}
+							if (!downloadSuccessful)
+							{
+								LogManager.Log(LoggingLevel.INFO, Filename + " async download aborted");
+								client.CancelAsync();
+							}
+							else
+							{
+								success = true;
 							}
 						}
-						if (!downloadSuccessful)
-						{
-							LogManager.Log(LoggingLevel.INFO, Filename + " async download aborted");
-							client.CancelAsync();
-						}
-						else
-						{
-							success = true;
-						}
-						client.Dispose();
 					}
 					catch (Exception ex)
 					{
@@ -350,6 +353,7 @@ namespace Priridex.Actions
 				// force to a failure
 				downloadSuccessful = false;
 			}
+			downloadCompleted = true;
 		}
 	}
 }

@@ -110,7 +110,13 @@ namespace Priridex.MediaCaching
 			} catch
 			{
 				LogManager.Log(LoggingLevel.FATAL, "Unable to deserialise Cached Update manifest: " + actionDirectory.Name);
-				Directory.Delete(actionDirectory.FullName, true);
+				try
+				{
+					Directory.Delete(actionDirectory.FullName, true);
+				} catch
+				{
+					LogManager.Log(LoggingLevel.WARNING, "Unable to remove cache folder entry: " + actionDirectory.FullName);
+				}
 				return false;
 			}
 			// process it
@@ -148,20 +154,21 @@ namespace Priridex.MediaCaching
 						manifest.DestinationFile,
 						true
 						);
+					// the source stays until the conversion is done, so a failed conversion is retried
+					if ("utf8_to_ansi".Equals(manifest.Conversion))
+					{
+						if (!ActionDownload.Utf8FileToAnsi(manifest.DestinationFile))
+						{
+							LogManager.Log(LoggingLevel.FATAL, "Unable to convert cached SAMI file update, files may still be in use: " + actionDirectory.Name);
+							return false;
+						}
+					}
 					File.Delete(manifest.SourceFile);
 					LogManager.Log(LoggingLevel.FATAL, "Cached file successfully moved into position: " + manifest.DestinationFile);
 				} catch
 				{
 					LogManager.Log(LoggingLevel.FATAL, "Unable to move cached update, files may still be in use: " + actionDirectory.Name);
 					return false;
-				}
-				if ("utf8_to_ansi".Equals(manifest.Conversion))
-				{
-					if (!ActionDownload.Utf8FileToAnsi(manifest.DestinationFile))
-					{
-						LogManager.Log(LoggingLevel.FATAL, "Unable to convert cached SAMI file update, files may still be in use: " + actionDirectory.Name);
-						return false;
-					}
 				}
 				AddCacheListEntry(manifest.DestinationFile);
 			}

@@ -83,10 +83,9 @@ namespace Priridex.UserContent
             xmlSettings.NewLineChars = Environment.NewLine;
             xmlSettings.ConformanceLevel = ConformanceLevel.Fragment;
 
-            TextWriter logWriter = File.CreateText(Path.Combine(AppController.ApplicationFolder, "vmLog.log"));
-
             MemoryStream ms = new MemoryStream();
 
+            using (TextWriter logWriter = File.CreateText(Path.Combine(AppController.ApplicationFolder, "vmLog.log")))
             using (XmlWriter xmlwriter = XmlWriter.Create(ms, xmlSettings))
             {
                 bool haveEntries = false;
@@ -129,10 +128,10 @@ namespace Priridex.UserContent
                             xmlwriter.WriteEndElement();
                             xmlwriter.WriteStartElement("video_dimensions");
                             xmlwriter.WriteStartElement("height");
-                            xmlwriter.WriteString(videoDimensions.Width.ToString());
+                            xmlwriter.WriteString(videoDimensions.Height.ToString());
                             xmlwriter.WriteEndElement();
                             xmlwriter.WriteStartElement("width");
-                            xmlwriter.WriteString(videoDimensions.Height.ToString());
+                            xmlwriter.WriteString(videoDimensions.Width.ToString());
                             xmlwriter.WriteEndElement();
                             xmlwriter.WriteEndElement();
                             xmlwriter.WriteEndElement();
@@ -177,8 +176,6 @@ namespace Priridex.UserContent
                     xmlwriter.WriteEndElement();
                 }
             }
-
-            logWriter.Close();
 
             ScanRequired = false;
 

@@ -15,8 +15,10 @@ namespace Priridex.FileHandling
 
         public static void InstallOptPermissions()
         {
-            Process installProcess = Process.Start("regedit.exe", @"/s """ + Path.Combine(AppController.ApplicationFolder,"OptPermissions.reg") + @"""");
-            installProcess.WaitForExit();
+            using (Process installProcess = Process.Start("regedit.exe", @"/s """ + Path.Combine(AppController.ApplicationFolder,"OptPermissions.reg") + @""""))
+            {
+                installProcess.WaitForExit();
+            }
         }
 
         /// <summary>

@@ -57,7 +57,9 @@ namespace Priridex.FileHandling
                                 break;
                         }
                     }
+                    theKey.Close();
                 }
+                subkeyArray.Close();
             }
             catch (Exception e)
             {
@@ -107,6 +109,7 @@ namespace Priridex.FileHandling
                         }
                     }
                 }
+                subkeyArray.Close();
             }
             catch (Exception e)
             {

@@ -20,10 +20,11 @@ namespace Priridex.FileHandling
             
             System.DateTime startCheckTime = System.DateTime.Now;
 
+            WMPLib.WindowsMediaPlayer wmp = null;
             try
             {
                 // Any COM failure, including creating the player, returns the empty rectangle.
-                WMPLib.WindowsMediaPlayer wmp = (WMPLib.WindowsMediaPlayer)Activator.CreateInstance(
+                wmp = (WMPLib.WindowsMediaPlayer)Activator.CreateInstance(
                             Type.GetTypeFromCLSID(new Guid("6BF52A52-394A-11D3-B153-00C04F79FAA6")));
 
                 // Mute the media
@@ -59,9 +60,14 @@ namespace Priridex.FileHandling
                         videoSizeFound = true;
                     }
                 }
-
-                // Errors from stop and close are ignored, so a size already found is still
-                // returned.
+            }
+            catch (System.Runtime.InteropServices.COMException)
+            {
+            }
+            finally
+            {
+                // The player is stopped and closed after a COM error too. Errors from stop and
+                // close are ignored, so a size already found is still returned.
                 try
                 {
                     wmp.controls.stop();
@@ -69,9 +75,6 @@ namespace Priridex.FileHandling
                     wmp = null;
                 }
                 catch (Exception) { }
-            }
-            catch (System.Runtime.InteropServices.COMException)
-            {
             }
 
             // X and Y are always 0; only Width and Height carry data.

@@ -196,6 +196,7 @@ namespace Priridex.Settings
                         LogManager.Log(LoggingLevel.LOG_ERROR, string.Format(LogMessages.RegistryComparisionException, registryCollection[i].ValueName, ex.Message));
                     }
                 }
+                iVueKey.Close();
             }
         }
 
@@ -241,6 +242,7 @@ namespace Priridex.Settings
                 }
                 // Cleared whenever this branch opened, even if some values failed.
                 dataChanged = false;
+                iVueKey.Close();
             }
             // write it to the HKLM as well...
             if (!localMachine)
@@ -380,6 +382,7 @@ namespace Priridex.Settings
                 {
                     LogManager.Log(LoggingLevel.LOG_ERROR, string.Format(LogMessages.RegistryWriteFailureException, valueName, ex.Message));
                 }
+                iVueKey.Close();
             }
             // write it to the HKLM as well...
             if (!localMachine)
@@ -423,6 +426,7 @@ namespace Priridex.Settings
                 throw new InvalidOperationException("Registry branch " + Priridex.Properties.Settings.Default.AppRegKeyName + " not found");
             }
             object value = iVueKey.GetValue(id.ToString());
+            iVueKey.Close();
             return (value == null) ? string.Empty : value.ToString();
         }
 
@@ -498,8 +502,10 @@ namespace Priridex.Settings
                 for (int i = 0; i < userKeys.Length; i++)
                 {
                     appreg = (localMachine ? string.Empty : userKeys[i] + "\\") + Priridex.Properties.Settings.Default.AppRegKeyName;
-                    if (baseRegKey.OpenSubKey(appreg, true) != null)
+                    RegistryKey appKey = baseRegKey.OpenSubKey(appreg, true);
+                    if (appKey != null)
                     {
+                        appKey.Close();
                         try
                         {
                             // DeleteSubKey throws if the key has subkeys. The failure is logged,
@@ -601,7 +607,9 @@ namespace Priridex.Settings
                                 break;
                         }
                     }
+                    subKey.Close();
                 }
+                samiKey.Close();
             }
             catch (Exception ex)
             {
@@ -654,6 +662,7 @@ namespace Priridex.Settings
                         }
                     }
                 }
+                subKey.Close();
             }
             catch (Exception ex)
             {
@@ -711,6 +720,7 @@ namespace Priridex.Settings
 					        }
 				        }
 			        }
+			        iVueKey.Close();
 		        }
 
 		        // Runs even when no key was found, so the logging level is always reapplied from
@@ -731,13 +741,13 @@ namespace Priridex.Settings
 	        {
 		        // Lookup order: the chosen branch first, then (only with anyUser) each HKEY_USERS
 		        // profile in enumeration order, where the first match wins, then (only with
-		        // canCreate) a new key in the chosen branch. Keys are always opened writable, so
-		        // reads need write access too. Any exception returns null and marks the data as
-		        // changed.
+		        // canCreate) a new key in the chosen branch. Keys are opened writable only with
+		        // canCreate, so reads need read access alone. Any exception returns null and marks
+		        // the data as changed.
 		        RegistryKey iVueKey = null;
 		        try
 		        {
-			        iVueKey = GetParentRegKey(localMachine).OpenSubKey(Priridex.Properties.Settings.Default.AppRegKeyName, true);
+			        iVueKey = GetParentRegKey(localMachine).OpenSubKey(Priridex.Properties.Settings.Default.AppRegKeyName, canCreate);
 			        if (iVueKey == null & anyUser)
 			        {
                         RegistryKey parentKey = Registry.Users;
@@ -745,7 +755,7 @@ namespace Priridex.Settings
 				        for (int i = 0; iVueKey == null && i < subKeys.Length; i++)
 				        {
 					        string subKeyName = subKeys[i] + "\\" + Priridex.Properties.Settings.Default.AppRegKeyName;
-					        iVueKey = parentKey.OpenSubKey(subKeyName, true);
+					        iVueKey = parentKey.OpenSubKey(subKeyName, canCreate);
 				        }
 			        }
 			        if (iVueKey == null & canCreate)

@@ -29,11 +29,11 @@ namespace Priridex.SystemServices
                         {
                             foreach (ManagementObject mo in search.Get())
                             {
-                                LogManager.Log(LoggingLevel.LOG_DEBUG, "ProductID Search found " + mo.GetPropertyValue("Name").ToString());
+                                LogManager.Log(LoggingLevel.LOG_DEBUG, "ProductID Search found " + Convert.ToString(mo.GetPropertyValue("Name")));
                                 // The match is case-insensitive against "Priridex <app name>
                                 // Client". With an empty app name this becomes "Priridex  Client"
                                 // with two spaces.
-                                if (mo.GetPropertyValue("Name").ToString().ToLower() == ("Priridex " + AppController.RunningAppName + " Client").ToLower())
+                                if (Convert.ToString(mo.GetPropertyValue("Name")).ToLower() == ("Priridex " + AppController.RunningAppName + " Client").ToLower())
                                 {
                                     // The first matching product wins.
                                     productGUID = mo.Properties["IdentifyingNumber"].Value.ToString();

@@ -34,6 +34,7 @@ namespace Priridex.SystemServices
             RegistryKey rkLastShutdown = Registry.LocalMachine.OpenSubKey(subKey);
 
             object shutdownTime = rkLastShutdown.GetValue("ShutdownTime");
+            rkLastShutdown.Close();
 
             // MinValue is returned when the value is absent or not 8 bytes long. It is never later
             // than a stored launch, so no shutdown is reported.

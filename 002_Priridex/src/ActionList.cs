@@ -30,7 +30,7 @@ namespace Priridex
       }
       catch (Exception addException)
       {
-        LogManager.Log(LoggingLevel.EXCEPT, "Exception adding action to list : " + addException.Message);
+        LogManager.Log(LoggingLevel.LOG_ERROR, "Exception adding action to list : " + addException.Message);
       }
 
       return result;
@@ -44,7 +44,7 @@ namespace Priridex
       try
       {
 
-        LogManager.Log(LoggingLevel.DETAIL, "Processing " + myActions.Count.ToString() + " actions");
+        LogManager.Log(LoggingLevel.LOG_INFO, "Processing " + myActions.Count.ToString() + " actions");
 
         while ((myActions.Count > 0) && (result))
         {
@@ -83,7 +83,7 @@ namespace Priridex
 
             default:
               { 
-                LogManager.Log(LoggingLevel.DETAIL, "Action type unknown (" + ((int)type).ToString() + ")");
+                LogManager.Log(LoggingLevel.LOG_INFO, "Action type unknown (" + ((int)type).ToString() + ")");
                 result = false;
                 break; 
               }
@@ -97,7 +97,7 @@ namespace Priridex
       }
       catch (Exception runException)
       {
-        LogManager.Log(LoggingLevel.EXCEPT, "Exception running action list : " + runException.Message);
+        LogManager.Log(LoggingLevel.LOG_ERROR, "Exception running action list : " + runException.Message);
         result = false;
       }
 
@@ -105,11 +105,11 @@ namespace Priridex
 
       if (actionCount > 0)
       {
-        LogManager.Log(LoggingLevel.HLIGHT, "Processed " + actionCount.ToString() + " actions successfully");
+        LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Processed " + actionCount.ToString() + " actions successfully");
       }
       else
       {
-        LogManager.Log(LoggingLevel.DETAIL, "Processed " + actionCount.ToString() + " actions successfully");
+        LogManager.Log(LoggingLevel.LOG_INFO, "Processed " + actionCount.ToString() + " actions successfully");
       }
 
       return result;
@@ -121,7 +121,7 @@ namespace Priridex
       {
         if (myActions.Count > 0)
         {
-          LogManager.Log(LoggingLevel.HLIGHT, "Cancelling " + myActions.Count.ToString() + " outstanding actions");
+          LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Cancelling " + myActions.Count.ToString() + " outstanding actions");
           for (int i = 0; i < myActions.Count; i++)
           {
             myActions[i].Cancel();
@@ -130,7 +130,7 @@ namespace Priridex
       }
       catch (Exception cancelException)
       {
-        LogManager.Log(LoggingLevel.EXCEPT, "Exception cancelling action : " + cancelException.Message);
+        LogManager.Log(LoggingLevel.LOG_ERROR, "Exception cancelling action : " + cancelException.Message);
       }
     }
     public void Clear()

@@ -107,14 +107,14 @@ namespace Priridex
     {
       string strUri = SettingsManager.Settings.GetString(ConfigProperties.iVueNoWebCommsURI);
       Uri navErrorUri = new Uri(Path.Combine(AppController.ApplicationFolder, strUri));
-      LogManager.Log(LoggingLevel.INFO, "Loading NavError URI " + navErrorUri.AbsoluteUri);
+      LogManager.Log(LoggingLevel.LOG_INFO, "Loading NavError URI " + navErrorUri.AbsoluteUri);
       try
       {
         webBrowser.Url = navErrorUri;
       }
       catch( System.Exception urlException)
       {
-        LogManager.Log(LoggingLevel.EXCEPT, "Cannot load NavError URI " + navErrorUri.AbsoluteUri + " : " + urlException.Message);
+        LogManager.Log(LoggingLevel.LOG_ERROR, "Cannot load NavError URI " + navErrorUri.AbsoluteUri + " : " + urlException.Message);
       }
       navErrorIsVisible = true;
     }

@@ -102,7 +102,7 @@ namespace Priridex
             settings.Encoding = Encoding.UTF8;
             settings.NewLineChars = Environment.NewLine;
 
-            LogManager.Log(LoggingLevel.ALL, "Writing XML Upload File: " + XmlName);
+            LogManager.Log(LoggingLevel.LOG_DEBUG, "Writing XML Upload File: " + XmlName);
 
 
             // Write data to XML doc
@@ -181,7 +181,7 @@ namespace Priridex
                 {
                     try
                     {
-                        Priridex.Logging.LogManager.Log(LoggingLevel.INFORMATIONAL, "Uploading XML doc to CMS (HTTP POST)");
+                        Priridex.Logging.LogManager.Log(LoggingLevel.LOG_INFO, "Uploading XML doc to CMS (HTTP POST)");
                         NetworkCredential myNetworkCredential = new NetworkCredential(username, password, serverURL);
                         CredentialCache myCredentialCache = new CredentialCache();
                         myCredentialCache.Add(new Uri(serverURL), "Basic", myNetworkCredential);
@@ -231,13 +231,13 @@ namespace Priridex
                                 byte[] buffer = new BinaryReader(streamResponse).ReadBytes((int)webResponse.ContentLength);
                                 // convert the bytes into a string
                                 string responseDoc = Encoding.UTF8.GetString(buffer);
-                                Priridex.Logging.LogManager.Log(LoggingLevel.INFORMATIONAL, "Command Upload Success: " + Environment.NewLine + "========= PURE RESPONSE ========" + Environment.NewLine + responseDoc + Environment.NewLine + "========= END ========");
+                                Priridex.Logging.LogManager.Log(LoggingLevel.LOG_INFO, "Command Upload Success: " + Environment.NewLine + "========= PURE RESPONSE ========" + Environment.NewLine + responseDoc + Environment.NewLine + "========= END ========");
 
                                 FileInfo fiFlash = new FileInfo(SettingsManager.Settings.GetString(ConfigProperties.ActivationKey));
                             }
                             else
                             {
-                                Priridex.Logging.LogManager.Log(LoggingLevel.INFORMATIONAL, "Command Upload Success: OK Response from CMS");
+                                Priridex.Logging.LogManager.Log(LoggingLevel.LOG_INFO, "Command Upload Success: OK Response from CMS");
                             }
                         }
                         // Error status codes make GetResponse throw and are logged in the catch.
@@ -246,7 +246,7 @@ namespace Priridex
                     }
                     catch (Exception e)
                     {
-                        Priridex.Logging.LogManager.Log(LoggingLevel.ERROR, "Exception in HTTP upload: " + e.Message);
+                        Priridex.Logging.LogManager.Log(LoggingLevel.LOG_ERROR, "Exception in HTTP upload: " + e.Message);
                     }
                 }
             }
@@ -258,7 +258,7 @@ namespace Priridex
         /// </summary>
         public static Priridex.Comm.CommResult SendEmptyMessage(string serverURI, int timeout)
         {
-            Priridex.Logging.LogManager.Log(Priridex.Logging.LoggingLevel.INFORMATIONAL, "Sending message to CMS");
+            Priridex.Logging.LogManager.Log(Priridex.Logging.LoggingLevel.LOG_INFO, "Sending message to CMS");
 
             Priridex.Comm.CommResult res = Priridex.Comm.CommResult.UNKNOWN;
 
@@ -273,12 +273,12 @@ namespace Priridex
             }
             catch (WebException wEx)
             {
-                Priridex.Logging.LogManager.Log(Priridex.Logging.LoggingLevel.ERROR, "Problem sending message : " + wEx.Message);
+                Priridex.Logging.LogManager.Log(Priridex.Logging.LoggingLevel.LOG_ERROR, "Problem sending message : " + wEx.Message);
                 res = GetResultFromException(wEx);
             }
             catch (Exception e)
             {
-                Priridex.Logging.LogManager.Log(Priridex.Logging.LoggingLevel.ERROR, "Exception sending message to CMS : " + e.Message);
+                Priridex.Logging.LogManager.Log(Priridex.Logging.LoggingLevel.LOG_ERROR, "Exception sending message to CMS : " + e.Message);
             }
 
             return res;
@@ -294,7 +294,7 @@ namespace Priridex
         public Priridex.Comm.CommResult GetXmlDoc(string serverURI, TimeSpan timeout, ref string responseDoc)
         {
             // clear the active command document
-            Priridex.Logging.LogManager.Log(Priridex.Logging.LoggingLevel.INFORMATIONAL, "Getting XML doc from CMS");
+            Priridex.Logging.LogManager.Log(Priridex.Logging.LoggingLevel.LOG_INFO, "Getting XML doc from CMS");
 
             Priridex.Comm.CommResult res = Priridex.Comm.CommResult.UNKNOWN;
             // Cleared first so the caller sees an empty string whenever the result is not SUCCESS.
@@ -337,13 +337,13 @@ namespace Priridex
             }
             catch (WebException wEx)
             {
-                Priridex.Logging.LogManager.Log(Priridex.Logging.LoggingLevel.ERROR, "Problem getting XML doc : " + wEx.Message);
+                Priridex.Logging.LogManager.Log(Priridex.Logging.LoggingLevel.LOG_ERROR, "Problem getting XML doc : " + wEx.Message);
                 res = GetResultFromException(wEx);
                 responseDoc = string.Empty;
             }
             catch (Exception e)
             {
-                Priridex.Logging.LogManager.Log(Priridex.Logging.LoggingLevel.ERROR, "Exception getting XML doc : " + e.Message);
+                Priridex.Logging.LogManager.Log(Priridex.Logging.LoggingLevel.LOG_ERROR, "Exception getting XML doc : " + e.Message);
                 responseDoc = string.Empty;
             }
           

@@ -27,7 +27,7 @@ namespace Priridex
       }
       catch (Exception createException)
       {
-        LogManager.Log(LoggingLevel.EXCEPT, "Exception creating media directory : " + createException.Message);
+        LogManager.Log(LoggingLevel.LOG_ERROR, "Exception creating media directory : " + createException.Message);
         return false;
       }
       return true;
@@ -35,7 +35,7 @@ namespace Priridex
 
     public bool DeleteStoredMedia()
     {
-      LogManager.Log(LoggingLevel.HLIGHT, "Deleting all media files");
+      LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Deleting all media files");
       try
       {
         DirectoryInfo mediaDirectory = new DirectoryInfo(Path.Combine(AppController.ApplicationFolder, SettingsManager.Settings.GetString(ConfigProperties.MediaLocation)));
@@ -46,7 +46,7 @@ namespace Priridex
       }
       catch (Exception createException)
       {
-        LogManager.Log(LoggingLevel.EXCEPT, "Exception deleting media directory : " + createException.Message);
+        LogManager.Log(LoggingLevel.LOG_ERROR, "Exception deleting media directory : " + createException.Message);
       }
       return true;
     }
@@ -60,7 +60,7 @@ namespace Priridex
 
     public bool DoInstall(bool useVsFilter )
     {
-      LogManager.Log(LoggingLevel.HLIGHT, "Configuring installation for " + OS.HostOSName);
+      LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Configuring installation for " + OS.HostOSName);
 
       // make sure media directory exists
       CreateMediaDirectory();
@@ -75,7 +75,7 @@ namespace Priridex
         string[] cacls_args = {  AppController.ApplicationFolder , System.Windows.Forms.Application.StartupPath};
         for (int i = 0; i < cacls_args.Length; i++)
         {
-          FileHelperMethods.ExecuteCommand(cacls, "\"" + cacls_args[i] + "\" /e /t /c /p everyone:F", LoggingLevel.HLIGHT);
+          FileHelperMethods.ExecuteCommand(cacls, "\"" + cacls_args[i] + "\" /e /t /c /p everyone:F", LoggingLevel.LOG_IMPORTANT);
         }
       }
 
@@ -102,7 +102,7 @@ namespace Priridex
         }
         catch (Exception Ex)
         {
-          LogManager.Log(LoggingLevel.EXCEPT, "Exception changing OPT play registry entry : " + Ex.Message);
+          LogManager.Log(LoggingLevel.LOG_ERROR, "Exception changing OPT play registry entry : " + Ex.Message);
           if (key != null)
           { 
             key.Close(); 
@@ -124,7 +124,7 @@ namespace Priridex
         }
         catch (Exception Ex)
         {
-          LogManager.Log(LoggingLevel.EXCEPT, "Exception changing OPT open registry entry : " + Ex.Message);
+          LogManager.Log(LoggingLevel.LOG_ERROR, "Exception changing OPT open registry entry : " + Ex.Message);
         }
         finally
         {
@@ -156,7 +156,7 @@ namespace Priridex
       catch (UnauthorizedAccessException) { isAlreadyRunning = true; }
       catch (Exception mutEx)
       {
-        LogManager.Log(LoggingLevel.HLIGHT, "Mutex exception : " + mutEx.Message);
+        LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Mutex exception : " + mutEx.Message);
       }
 
       if (existingMutex != null)
@@ -166,11 +166,11 @@ namespace Priridex
 
       if (isAlreadyRunning)
       {
-        LogManager.Log(LoggingLevel.HLIGHT, "Cleaning not required");
+        LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Cleaning not required");
       }
       else
       {
-        LogManager.Log(LoggingLevel.HLIGHT, "Cleaning installation for " + OS.HostOSName);
+        LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Cleaning installation for " + OS.HostOSName);
 
         RegisterVsFilter(false);
         RegisterSDBFile(false);
@@ -256,7 +256,7 @@ namespace Priridex
 
       if ((String.IsNullOrEmpty(diagnostic) == false))
       {
-        LogManager.Log(LoggingLevel.HLIGHT, diagnostic);
+        LogManager.Log(LoggingLevel.LOG_IMPORTANT, diagnostic);
       }
 
       return retVal;
@@ -268,7 +268,7 @@ namespace Priridex
       string uri = SettingsManager.Settings.GetString(ConfigProperties.UnInstallURI);
       if ((String.IsNullOrEmpty(uri) == false))
       {
-        LogManager.Log(LoggingLevel.HLIGHT, "Informing CMS of uninstall");
+        LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Informing CMS of uninstall");
 
         // Inform the CMS that the client is uninstalling
         uri = SettingsManager.Settings.GetString(ConfigProperties.iVueContentDomain) + uri;
@@ -326,7 +326,7 @@ namespace Priridex
         regSvrCommand = "/s" + regSvrCommand;
         for (int i = 0; i < attempts; ++i)
         {
-          FileHelperMethods.ExecuteCommand("regsvr32", regSvrCommand, LoggingLevel.HLIGHT);
+          FileHelperMethods.ExecuteCommand("regsvr32", regSvrCommand, LoggingLevel.LOG_IMPORTANT);
           Thread.Sleep(delay);
         }
       }
@@ -351,7 +351,7 @@ namespace Priridex
         {
           commandFile += "32";
         }
-        FileHelperMethods.ExecuteCommand("sdbinst", commandTxt + " \"" + Path.Combine(AppController.ApplicationFolder, commandFile + ".sdb") + "\"", LoggingLevel.HLIGHT);
+        FileHelperMethods.ExecuteCommand("sdbinst", commandTxt + " \"" + Path.Combine(AppController.ApplicationFolder, commandFile + ".sdb") + "\"", LoggingLevel.LOG_IMPORTANT);
       }
       return true;
     }
@@ -360,7 +360,7 @@ namespace Priridex
     {
       string commandFile = Path.Combine(AppController.ApplicationFolder, "Codec\\Xvid.exe");
 
-      LogManager.Log(LoggingLevel.HLIGHT, "Installing XVid Codec : " + commandFile + 
+      LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Installing XVid Codec : " + commandFile + 
         " --mode unattended --unattendedmodeui minimal --decode_divx false --decode_3ivx false --decode_other false");
 
       ProcessStartInfo xVidStartInfo = new ProcessStartInfo
@@ -380,7 +380,7 @@ namespace Priridex
       }
       catch (Exception Ex)
       {
-        LogManager.Log(LoggingLevel.HLIGHT, "Codec installation exception : " + Ex.Message );
+        LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Codec installation exception : " + Ex.Message );
       }
 
     }

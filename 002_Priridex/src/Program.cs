@@ -80,13 +80,13 @@ public class Program
 
 		if(AppIsAlreadyRunning() == true)
 		{
-			LogManager.Log(LoggingLevel.Info, LogMessages.AppAlreadyRunningException);
+			LogManager.Log(LoggingLevel.LOG_INFO, LogMessages.AppAlreadyRunningException);
 			MessageBox.Show("You are not allowed to run more than one\r\ninstance of this program at the same time.\r\nPlease wait at least 30 seconds and try again", "i-Vue Content Driven Digital Signage", MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1);
 			Environment.Exit(0);
 		}
 
-		LogManager.Log(LoggingLevel.Info, string.Empty);
-		LogManager.Log(LoggingLevel.Info, "IVue v" + Application.ProductVersion + " start");
+		LogManager.Log(LoggingLevel.LOG_INFO, string.Empty);
+		LogManager.Log(LoggingLevel.LOG_INFO, "IVue v" + Application.ProductVersion + " start");
 
 		// Do we need to install / uninstall?
 		string switchArg = string.Empty;
@@ -137,7 +137,7 @@ public class Program
 		// Process debug switch (undocumented)
 		else if(switchArg.Equals("/DEBUG") == true)
 		{
-			LogManager.MinimumLoggingLevel = LoggingLevel.Debug3;
+			LogManager.MinimumLoggingLevel = LoggingLevel.LOG_DEBUG;
 		}
 		// Process tag switch
 		else if(switchArg.Equals("/TAG") == true)
@@ -159,13 +159,13 @@ public class Program
 				if((action.Equals("+")==true) && string.IsNullOrEmpty(file)==false)
 				{
 					if (OptFileHandler.TagFile(tag, file) == true)
-						LogManager.Log(LoggingLevel.Info, "Tagged media file '" + tag + "'");
+						LogManager.Log(LoggingLevel.LOG_INFO, "Tagged media file '" + tag + "'");
 					ExitApplication();
 				}
 				else if (action.Equals("-")==true)
 				{
 					if (OptFileHandler.UnTagFile(tag)==true)
-						LogManager.Log(LoggingLevel.Info, "Untagged media file '" + tag + "'");
+						LogManager.Log(LoggingLevel.LOG_INFO, "Untagged media file '" + tag + "'");
 					ExitApplication();
 				}
 			}
@@ -179,7 +179,7 @@ public class Program
 			{
 				parameters = args[2];
 			}
-			FileHelperMethods.ExecuteCommand(command, parameters, LoggingLevel.Info);
+			FileHelperMethods.ExecuteCommand(command, parameters, LoggingLevel.LOG_INFO);
 			ExitApplication();
 		}
 		else
@@ -203,7 +203,7 @@ public class Program
 					}
 				}
 				// Log result
-				LogManager.Log(LoggingLevel.Info, updatedStatus);
+				LogManager.Log(LoggingLevel.LOG_INFO, updatedStatus);
 				// Settings are migrated from the registry store after an update before the
 				// scheduled-update entries are cleared.
 				SettingsManager.MigrateSettings(new RegistryStore(), SettingsManager.Settings);
@@ -230,7 +230,7 @@ public class Program
 				}
 				catch(Exception ex)
 				{
-					LogManager.Log(LoggingLevel.Error, "Exception waiting for updater to exit : " + ex.Message);
+					LogManager.Log(LoggingLevel.LOG_ERROR, "Exception waiting for updater to exit : " + ex.Message);
 				}
 			}
 		}
@@ -250,7 +250,7 @@ public class Program
 		// Check for any subtitle font workaround
 		if(SamiFileHandler.PromoteSamiRenderer() == true)
 		{
-			LogManager.Log(LoggingLevel.Info, "IVue v" + Application.ProductVersion + " Subtitle renderer promoted. Restarting.");
+			LogManager.Log(LoggingLevel.LOG_INFO, "IVue v" + Application.ProductVersion + " Subtitle renderer promoted. Restarting.");
 			// The restart is only scheduled; startup continues during the 10-second delay.
 			Process.Start("shutdown", "/r /t 10 /c \"Applying subtitle fix and restarting\" ");
 		}
@@ -264,7 +264,7 @@ public class Program
 			int actionsProcessed = MediaCacheManager.ProcessOutstandingActions();
 			if(actionsProcessed > 0)
 			{
-				LogManager.Log(LoggingLevel.Info, "Files were successfully updated on application launch : " + actionsProcessed.ToString());
+				LogManager.Log(LoggingLevel.LOG_INFO, "Files were successfully updated on application launch : " + actionsProcessed.ToString());
 			}
 		}
 
@@ -334,10 +334,10 @@ public class Program
 		// Main app loop
 		while(GetBrowserStatus() == BrowserState.RUNNING)
 		{
-			LogManager.Log(LoggingLevel.Debug3, "Top of serverRun outer execution loop");
+			LogManager.Log(LoggingLevel.LOG_DEBUG, "Top of serverRun outer execution loop");
 			do
 			{
-				LogManager.Log(LoggingLevel.Debug3, "Top of serverRun inner execution loop");
+				LogManager.Log(LoggingLevel.LOG_DEBUG, "Top of serverRun inner execution loop");
 				int result = 0;
 
 				// Did we get a 404 page - restart if so
@@ -392,14 +392,14 @@ public class Program
 				// state persists across failed polls until a later response changes it.
 				if(login == Program.LoginSetting.LOGIN_EXPIRED)
 				{
-					LogManager.Log(LoggingLevel.Debug0, "Account login expired - Disabling media playback");
+					LogManager.Log(LoggingLevel.LOG_ERROR, "Account login expired - Disabling media playback");
 					// force the player to show an empty layout
 					SettingsManager.Settings.SetProperty(ConfigProperties.PrimaryURI, string.Empty);
 					result = (int) Program.ResultValue.RESULT_ACCOUNT_EXPIRED;
 				}
 				else if(login == Program.LoginSetting.LOGIN_INVALID)
 				{
-					LogManager.Log(LoggingLevel.Debug0, "Account login invalid - Disabling media playback");
+					LogManager.Log(LoggingLevel.LOG_ERROR, "Account login invalid - Disabling media playback");
 					// force the player to show an empty layout
 					SettingsManager.Settings.SetProperty(ConfigProperties.PrimaryURI, string.Empty);
 					// Leaving the inner loop on an invalid login skips the normal wait; the outer
@@ -431,7 +431,7 @@ public class Program
 								// gives exactly the base.
 								waitTime = TimeSpan.FromMinutes(r.Next(SettingsManager.Settings.GetInt(ConfigProperties.ActionRequestDither))) + 
 									TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.ActionRequestPeriod));
-								LogManager.Log(LoggingLevel.Debug1, "Completed action list");
+								LogManager.Log(LoggingLevel.LOG_WARNING, "Completed action list");
 								
 								// Restart PC (if neccessary)
 								if(ShutdownServices.RestartRequired == true)
@@ -442,14 +442,14 @@ public class Program
 								break;
 							case (int) Program.ResultValue.RESULT_PROCESS_LIST_ERROR:
 								waitTime = TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.ErrorRequestPeriod));
-								LogManager.Log(LoggingLevel.Debug0, "Error when executing action list");
+								LogManager.Log(LoggingLevel.LOG_ERROR, "Error when executing action list");
 								break;
 							case (int) Program.ResultValue.RESULT_ACCOUNT_EXPIRED:
 								waitTime = TimeSpan.FromMinutes(SettingsManager.Settings.GetInt(ConfigProperties.ErrorRequestPeriod));
-								LogManager.Log(LoggingLevel.Debug0, "Account expired");
+								LogManager.Log(LoggingLevel.LOG_ERROR, "Account expired");
 								break;
 							default: 
-								LogManager.Log(LoggingLevel.Debug0, "Unknown action result " + result.ToString());
+								LogManager.Log(LoggingLevel.LOG_ERROR, "Unknown action result " + result.ToString());
 								break;
 						}
 					}
@@ -459,13 +459,13 @@ public class Program
 						// before the exception, which may be zero, and CalculateCMSAccessWait is
 						// then relied on to lift it.
 						minWaitTime = TimeSpan.FromMinutes(5);
-						LogManager.Log(LoggingLevel.Debug0, "Exception getting minimum time : " + ex.Message);
+						LogManager.Log(LoggingLevel.LOG_ERROR, "Exception getting minimum time : " + ex.Message);
 					}
 					// Ensure wait time is above lower limit
 					waitTime = CMSManager.CalculateCMSAccessWait(waitTime, minWaitTime);
 
 					// Perform wait
-					LogManager.Log(LoggingLevel.Debug2, "Waiting " + waitTime.TotalMinutes.ToString() + " minutes before accessing CMS again");
+					LogManager.Log(LoggingLevel.LOG_INFO, "Waiting " + waitTime.TotalMinutes.ToString() + " minutes before accessing CMS again");
 					DateTime stopWaitTime = DateTime.Now.Add(waitTime);
 					BrowserState browserStatus = GetBrowserStatus();
 					// The countdown keeps going while the browser is aborting or aborted so the
@@ -495,7 +495,7 @@ public class Program
 				}
 			}
 			while((GetBrowserStatus() == BrowserState.RUNNING) && (login != Program.LoginSetting.LOGIN_INVALID));
-			LogManager.Log(LoggingLevel.Debug3, "Exited serverRun inner execution loop");
+			LogManager.Log(LoggingLevel.LOG_DEBUG, "Exited serverRun inner execution loop");
 
 			// if the browser is running and the account is inactive, delay a while before restarting
 			// to allow account reactivation without a machine reboot
@@ -507,7 +507,7 @@ public class Program
 				waitTime = CMSManager.CalculateCMSAccessWait(waitTime, TimeSpan.FromMinutes(5));
 
 				// Perform wait
-				LogManager.Log(LoggingLevel.Debug2, "Waiting " + waitTime.TotalMinutes.ToString() + " minutes after invalid login");
+				LogManager.Log(LoggingLevel.LOG_INFO, "Waiting " + waitTime.TotalMinutes.ToString() + " minutes after invalid login");
 				DateTime stopWaitTime = DateTime.Now.Add(waitTime);
 				while((DateTime.Now.CompareTo(stopWaitTime) < 0) && (GetBrowserStatus() == BrowserState.RUNNING))
 				{
@@ -563,17 +563,17 @@ public class Program
 				success = browserThread.IsAlive;
 				if(success == true)
 				{
-					LogManager.Log(LoggingLevel.Debug1, "Started browser thread");
+					LogManager.Log(LoggingLevel.LOG_WARNING, "Started browser thread");
 					browserThreadStartTime = DateTime.Now;
 				}
 				else
 				{
-					LogManager.Log(LoggingLevel.Debug0, "Unable to start browser thread");
+					LogManager.Log(LoggingLevel.LOG_ERROR, "Unable to start browser thread");
 				}
 			}
 			catch(Exception ex)
 			{
-				LogManager.Log(LoggingLevel.Debug0, "Exception starting browser thread : " + ex.Message);
+				LogManager.Log(LoggingLevel.LOG_ERROR, "Exception starting browser thread : " + ex.Message);
 				browserThread = null;
 			}
 		}
@@ -586,14 +586,14 @@ public class Program
 				// Start media playback on the browser window if the thread is alive
 				if(browserThread.IsAlive == false)
 				{
-					LogManager.Log(LoggingLevel.Debug3, "Show Media - Browser thread not alive");
+					LogManager.Log(LoggingLevel.LOG_DEBUG, "Show Media - Browser thread not alive");
 				}
 				else
 				{
 					// Wait for the window to display
 					if(myBrowser == null)
 					{
-						LogManager.Log(LoggingLevel.Debug3, "Show Media - Waiting for browser to be instanciated");
+						LogManager.Log(LoggingLevel.LOG_DEBUG, "Show Media - Waiting for browser to be instanciated");
 						// wait at most 30 seconds for the thread to start
 						int waitCount = 30;
 						// speed up wait loop (check every third of a second)
@@ -609,7 +609,7 @@ public class Program
 					}
 					if(myBrowser == null)
 					{
-						LogManager.Log(LoggingLevel.Debug1, "Show Media - Browser object not ready to use");
+						LogManager.Log(LoggingLevel.LOG_WARNING, "Show Media - Browser object not ready to use");
 					}
 					else
 					{
@@ -625,7 +625,7 @@ public class Program
 			}
 			catch(Exception ex)
 			{
-				LogManager.Log(LoggingLevel.Debug0, "Exception showing CMS URI in browser : " + ex.Message);
+				LogManager.Log(LoggingLevel.LOG_ERROR, "Exception showing CMS URI in browser : " + ex.Message);
 			}
 		}
 		return success;
@@ -655,11 +655,11 @@ public class Program
 					break;
 				}
 			case BrowserState.ABORTING:
-				LogManager.Log(LoggingLevel.Info, "Waiting for browser thread to stop");
+				LogManager.Log(LoggingLevel.LOG_INFO, "Waiting for browser thread to stop");
 				waitForStop = true;
 				break;
 			case BrowserState.RUNNING:
-				LogManager.Log(LoggingLevel.Debug1, "Stopping browser thread");
+				LogManager.Log(LoggingLevel.LOG_WARNING, "Stopping browser thread");
 				try
 				{
 					// Attempt to stop the browser thread
@@ -668,7 +668,7 @@ public class Program
 				}
 				catch(Exception ex)
 				{
-					LogManager.Log(LoggingLevel.Debug0, "Exception stopping browser thread : " + ex.Message);
+					LogManager.Log(LoggingLevel.LOG_ERROR, "Exception stopping browser thread : " + ex.Message);
 					success = false;
 				}
 				// The wait is up to one minute in 5-second steps, so the thread can be reported as
@@ -676,7 +676,7 @@ public class Program
 				waitForStop = success;
 				break;
 			default:
-				LogManager.Log(LoggingLevel.Debug0, "Unhandled thread status " + state.ToString() + " in StopBrowser");
+				LogManager.Log(LoggingLevel.LOG_ERROR, "Unhandled thread status " + state.ToString() + " in StopBrowser");
 				break;
 		}
 
@@ -698,17 +698,17 @@ public class Program
 				success = !browserThread.IsAlive;
 				if(success==false)
 				{
-					LogManager.Log(LoggingLevel.Debug0, "Browser thread did not stop in time");
+					LogManager.Log(LoggingLevel.LOG_ERROR, "Browser thread did not stop in time");
 				}
 			}
 			catch(Exception ex)
 			{
-				LogManager.Log(LoggingLevel.Debug0, "Exception waiting for browser thread to stop : " + ex.Message);
+				LogManager.Log(LoggingLevel.LOG_ERROR, "Exception waiting for browser thread to stop : " + ex.Message);
 				success = false;
 			}
 			if(success==true)
 			{
-				LogManager.Log(LoggingLevel.Debug1, "Stopped browser thread");
+				LogManager.Log(LoggingLevel.LOG_WARNING, "Stopped browser thread");
 			}
 		}
 
@@ -735,11 +735,11 @@ public class Program
 		// Log result
 		if(success==false)
 		{
-			LogManager.Log(LoggingLevel.Debug0, "Unable to restart browser");
+			LogManager.Log(LoggingLevel.LOG_ERROR, "Unable to restart browser");
 		}
 		else
 		{
-			LogManager.Log(LoggingLevel.Info, "Browser restarted");
+			LogManager.Log(LoggingLevel.LOG_INFO, "Browser restarted");
 		}
 	}
 
@@ -838,13 +838,13 @@ public class Program
 				catch(Exception ex)
 				{
 					// Parse error - do not schedule next time
-					LogManager.Log(LoggingLevel.Debug0, string.Format(LogMessages.UpdateTimeParsingException, stringUpdateTime, ex.Message));
+					LogManager.Log(LoggingLevel.LOG_ERROR, string.Format(LogMessages.UpdateTimeParsingException, stringUpdateTime, ex.Message));
 				}
 
 				if(parseSuccess == true)
 				{
 					DateTime currentTime = DateTime.Now;
-					LogManager.Log(LoggingLevel.Debug3, "Comparing " + updateTime.ToString() + " with " + currentTime.ToString());
+					LogManager.Log(LoggingLevel.LOG_DEBUG, "Comparing " + updateTime.ToString() + " with " + currentTime.ToString());
 					// Check current time for valid install
 					if(currentTime.CompareTo(updateTime) >= 0)
 					{
@@ -855,7 +855,7 @@ public class Program
 						// Ensure update file exists (do not cancel update due to file missing)
 						if(File.Exists(updateFilePath) == false)
 						{
-							LogManager.Log(LoggingLevel.Debug0, "Cannot find update file '" + updateFilePath + "'");
+							LogManager.Log(LoggingLevel.LOG_ERROR, "Cannot find update file '" + updateFilePath + "'");
 						}
 						else
 						{
@@ -866,7 +866,7 @@ public class Program
 							string productGUID = Installation.InstalledProductGUID;
 							try
 							{
-								LogManager.Log(LoggingLevel.Info, "Executing update file '" + updateFilePath + "'");
+								LogManager.Log(LoggingLevel.LOG_INFO, "Executing update file '" + updateFilePath + "'");
 
 								// Create temp folder for updater
 								Directory.CreateDirectory(updaterPath);
@@ -901,7 +901,7 @@ public class Program
 							}
 							catch(Exception ex)
 							{
-								LogManager.Log(LoggingLevel.Debug0, string.Format(LogMessages.UpdateFileExecutionException, updateFilePath, ex.Message));
+								LogManager.Log(LoggingLevel.LOG_ERROR, string.Format(LogMessages.UpdateFileExecutionException, updateFilePath, ex.Message));
 							}
 						}
 					}
@@ -918,7 +918,7 @@ public class Program
 			}
 		}
 
-		LogManager.Log(LoggingLevel.Debug1, "Exiting updater thread");
+		LogManager.Log(LoggingLevel.LOG_WARNING, "Exiting updater thread");
 	}
 
 	#endregion
@@ -938,7 +938,7 @@ public class Program
 			Application.Run(myBrowser);
 			// Track normal thread exit
 			myBrowser = null;
-			LogManager.Log(LoggingLevel.Debug1, "Browser thread exited normally");
+			LogManager.Log(LoggingLevel.LOG_WARNING, "Browser thread exited normally");
 		}
 		catch(Exception ex)
 		{
@@ -948,12 +948,12 @@ public class Program
 			if(GetBrowserStatus() == BrowserState.ABORTING)
 			{
 				// stopped the thread deliberately
-				LogManager.Log(LoggingLevel.Debug1, "Exception running browser : " + ex.Message);
+				LogManager.Log(LoggingLevel.LOG_WARNING, "Exception running browser : " + ex.Message);
 			}
 			else
 			{
 				// stopped the thread for an unknown reason
-				LogManager.Log(LoggingLevel.Debug0, "Exception running browser : " + ex.Message);
+				LogManager.Log(LoggingLevel.LOG_ERROR, "Exception running browser : " + ex.Message);
 			}
 		}
 		finally
@@ -993,10 +993,10 @@ public class Program
 		}
 		catch(ApplicationException exMutexRelease)
 		{
-			LogManager.Log(LoggingLevel.Debug0, string.Format(LogMessages.MutexReleaseFailureException, exMutexRelease.Message));
+			LogManager.Log(LoggingLevel.LOG_ERROR, string.Format(LogMessages.MutexReleaseFailureException, exMutexRelease.Message));
 		}
 		// Force app domain to exit
-		LogManager.Log(LoggingLevel.Info, "IVue exit");
+		LogManager.Log(LoggingLevel.LOG_INFO, "IVue exit");
 		Environment.Exit(0);
 	}
 
@@ -1019,7 +1019,7 @@ public class Program
 			if(CheckRegistryActivationCode() == true)
 			{
 				// Still blank (invalid at registry error)
-				LogManager.Log(LoggingLevel.Info, "No activation code was specified");
+				LogManager.Log(LoggingLevel.LOG_INFO, "No activation code was specified");
 				ExitApplication();
 			}
 			// Register install with cloud
@@ -1176,7 +1176,7 @@ public class Program
 			catch(Exception ex)
 			{
 				// Avoid exception while checking thread state
-				LogManager.Log(LoggingLevel.Debug0, "Exception getting browser thread state : " + ex.Message);
+				LogManager.Log(LoggingLevel.LOG_ERROR, "Exception getting browser thread state : " + ex.Message);
 				// UNKNOWN is only returned when reading the thread state throws; callers treat it
 				// as not RUNNING.
 				state = BrowserState.UNKNOWN;
@@ -1211,7 +1211,7 @@ public class Program
 				result = "Blocked";
 				break;
 		}
-		LogManager.Log(LoggingLevel.Debug3, "Browser status = " + result + " (" + debugInfo + ")");
+		LogManager.Log(LoggingLevel.LOG_DEBUG, "Browser status = " + result + " (" + debugInfo + ")");
 		return state;
 	}
 
@@ -1227,7 +1227,7 @@ public class Program
 		}
 		catch(Exception ex)
 		{
-			LogManager.Log(LoggingLevel.Debug0, string.Format(LogMessages.Browser404PageException, ex.Message));
+			LogManager.Log(LoggingLevel.LOG_ERROR, string.Format(LogMessages.Browser404PageException, ex.Message));
 		}
 		return nav404Visible;
 	}

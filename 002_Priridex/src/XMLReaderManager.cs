@@ -63,7 +63,7 @@ namespace Priridex
             }
             catch (Exception ex)
             {
-                LogManager.Log(LoggingLevel.LOW, "Error loading XML: " + ex.Message);
+                LogManager.Log(LoggingLevel.LOG_INFO, "Error loading XML: " + ex.Message);
                 doc = null;
             }
 
@@ -408,9 +408,9 @@ namespace Priridex
                 xmlValidator.Close();
                 returnTypeFlag = true;
             }
-            catch (FileNotFoundException nfe) { LogManager.Log(LoggingLevel.LOW, errorInfo + ": NotFound Error : " + xml + "\n " + nfe.Message); returnTypeFlag = false; }
-            catch (XmlException xe) { LogManager.Log(LoggingLevel.LOW, errorInfo + ": Other Error: " + xml + "\n " + xe.Message); returnTypeFlag = false; }
-            catch (Exception gen) { LogManager.Log(LoggingLevel.LOW, errorInfo + ": General Error: " + xml + "\n " + gen.Message); returnTypeFlag = false; }
+            catch (FileNotFoundException nfe) { LogManager.Log(LoggingLevel.LOG_INFO, errorInfo + ": NotFound Error : " + xml + "\n " + nfe.Message); returnTypeFlag = false; }
+            catch (XmlException xe) { LogManager.Log(LoggingLevel.LOG_INFO, errorInfo + ": Other Error: " + xml + "\n " + xe.Message); returnTypeFlag = false; }
+            catch (Exception gen) { LogManager.Log(LoggingLevel.LOG_INFO, errorInfo + ": General Error: " + xml + "\n " + gen.Message); returnTypeFlag = false; }
 
             return returnTypeFlag;
 
@@ -418,7 +418,7 @@ namespace Priridex
 
         private void ValidationEvent(object sender, ValidationEventArgs e)
         {
-            LogManager.Log(LoggingLevel.LOW, "XML Validation Error: " + e.Message);
+            LogManager.Log(LoggingLevel.LOG_INFO, "XML Validation Error: " + e.Message);
             validationFlag = false;         
         }
 

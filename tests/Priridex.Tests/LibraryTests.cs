@@ -17,25 +17,25 @@ namespace Priridex.Tests
         private const string Key = "0123456789ABCDEF";
 
         [Fact]
-        public void AliasLevelsAreWrittenOrSkippedAsTheirLevel()
+        public void LinesAboveTheCurrentLevelAreSkipped()
         {
             TestSupport.FreshSettings();
             string log = Path.Combine(TestSupport.AppFolder, "I-Vue.log");
             File.Delete(log);
             LogManager.CurrentLoggingLevel = LoggingLevel.LOG_ERROR;
 
-            LogManager.Log(LoggingLevel.FATAL, "fatal line");
-            LogManager.Log(LoggingLevel.HLIGHT, "highlight line");
-            LogManager.Log(LoggingLevel.ALL, "debug line");
+            LogManager.Log(LoggingLevel.LOG_ERROR, "error line");
+            LogManager.Log(LoggingLevel.LOG_IMPORTANT, "highlight line");
+            LogManager.Log(LoggingLevel.LOG_DEBUG, "debug line");
             LogManager.Log(LoggingLevel.LOG_ALWAYS, "always line");
             string[] lines = File.ReadAllLines(log);
 
-            Assert.Contains(lines, l => l.EndsWith("ERROR: fatal line"));
+            Assert.Contains(lines, l => l.EndsWith("ERROR: error line"));
             Assert.Contains(lines, l => l.EndsWith(" always line"));
             Assert.DoesNotContain(lines, l => l.Contains("highlight line") || l.Contains("debug line"));
 
-            LogManager.CurrentLoggingLevel = LoggingLevel.Debug3;
-            LogManager.Log(LoggingLevel.ALL, "debug line");
+            LogManager.CurrentLoggingLevel = LoggingLevel.LOG_DEBUG;
+            LogManager.Log(LoggingLevel.LOG_DEBUG, "debug line");
             LogManager.CurrentLoggingLevel = LoggingLevel.LOG_ERROR;
             Assert.Contains(File.ReadAllLines(log), l => l.EndsWith(" debug line"));
         }

@@ -15,14 +15,7 @@ namespace Priridex.Logging
         LOG_IMPORTANT = 1,
         LOG_WARNING   = 2,
         LOG_INFO      = 3,
-        LOG_DEBUG     = 4,
-
-        // Names the client logs with, as aliases of the levels above by severity.
-        ERROR = LOG_ERROR, Error = LOG_ERROR, EXCEPT = LOG_ERROR, FATAL = LOG_ERROR, Debug0 = LOG_ERROR,
-        HLIGHT = LOG_IMPORTANT, HIGH = LOG_IMPORTANT,
-        WARNING = LOG_WARNING, MEDIUM = LOG_WARNING, Debug1 = LOG_WARNING,
-        Info = LOG_INFO, INFO = LOG_INFO, INFORMATIONAL = LOG_INFO, LOW = LOG_INFO, DETAIL = LOG_INFO, Debug2 = LOG_INFO,
-        DEBUG = LOG_DEBUG, Debug3 = LOG_DEBUG, ALL = LOG_DEBUG
+        LOG_DEBUG     = 4
     }
 
     public static class LogManager

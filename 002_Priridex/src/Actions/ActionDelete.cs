@@ -21,7 +21,7 @@ namespace Priridex.Actions
 
             TimeSpan pauseTime = new TimeSpan(0, 0, 1);
 
-            LogManager.Log(LoggingLevel.DEBUG, "Processing delete of file '" + Filename + "'");
+            LogManager.Log(LoggingLevel.LOG_DEBUG, "Processing delete of file '" + Filename + "'");
 
             if (Cancelled) return false;
 
@@ -37,7 +37,7 @@ namespace Priridex.Actions
                     // log the first one
                     if (attempts == 0)
                     {
-                        LogManager.Log(LoggingLevel.INFO, "Exception deleting '" + Filename + "' : reason: " + ex.Message);
+                        LogManager.Log(LoggingLevel.LOG_INFO, "Exception deleting '" + Filename + "' : reason: " + ex.Message);
                     }
 
                     attempts++;
@@ -59,17 +59,17 @@ namespace Priridex.Actions
 
             if (!success)
             {
-                LogManager.Log(LoggingLevel.INFO, "Unable to delete file '" + Filename + "'");
+                LogManager.Log(LoggingLevel.LOG_INFO, "Unable to delete file '" + Filename + "'");
             }
             else if (attempts > 0)
             {
-                LogManager.Log(LoggingLevel.INFO, "Unlocked file '" + Filename + "'");
+                LogManager.Log(LoggingLevel.LOG_INFO, "Unlocked file '" + Filename + "'");
             }
 
             success = success && SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
             if (success)
             {
-                LogManager.Log(LoggingLevel.DEBUG, "Deleted file '" + Filename + "'");
+                LogManager.Log(LoggingLevel.LOG_DEBUG, "Deleted file '" + Filename + "'");
             }
             return (success && !Cancelled);
         }

@@ -55,7 +55,7 @@ namespace Priridex.Actions
 
         public Boolean Run()
 		{
-			LogManager.Log(LoggingLevel.DEBUG, "Processing download of file '" + Filename + "'");
+			LogManager.Log(LoggingLevel.LOG_DEBUG, "Processing download of file '" + Filename + "'");
 
 			// download the file
 			Boolean success = DownloadFile(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
@@ -81,11 +81,11 @@ namespace Priridex.Actions
 				success = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
 				if (success)
 				{
-					LogManager.Log(LoggingLevel.DEBUG, "Successfully downloaded file '" + Filename + "'");
+					LogManager.Log(LoggingLevel.LOG_DEBUG, "Successfully downloaded file '" + Filename + "'");
 				}
 				else
 				{
-					LogManager.Log(LoggingLevel.INFO, "Download failed for file '" + Filename + "'");
+					LogManager.Log(LoggingLevel.LOG_INFO, "Download failed for file '" + Filename + "'");
 				}
 			}
 			return (success && !Cancelled);
@@ -133,13 +133,13 @@ namespace Priridex.Actions
 				}
 				catch (Exception e)
 				{
-					LogManager.Log(LoggingLevel.INFO, "Error: Conversion failed " + e.Message + "(" + filePath + ")");
+					LogManager.Log(LoggingLevel.LOG_INFO, "Error: Conversion failed " + e.Message + "(" + filePath + ")");
 					return false;
 				}
 			}
 			else
 			{
-				LogManager.Log(LoggingLevel.INFO, "Error: Could not find file to convert from unicode to ANSI: " + filePath);
+				LogManager.Log(LoggingLevel.LOG_INFO, "Error: Could not find file to convert from unicode to ANSI: " + filePath);
 				return false;
 			}
 			return true;
@@ -167,7 +167,7 @@ namespace Priridex.Actions
 					success = false;
 					try
 					{
-						LogManager.Log(LoggingLevel.FATAL, Filename + " async download starting");
+						LogManager.Log(LoggingLevel.LOG_ERROR, Filename + " async download starting");
 						downloadSuccessful = false;
 						downloadCompleted = false;
 						using (WebClient client = new WebClient())
@@ -189,13 +189,13 @@ namespace Priridex.Actions
 
 								if (progressUpdateTimeout.CompareTo(DateTime.Now) <= 0)
 								{
-									LogManager.Log(LoggingLevel.INFO, Filename + " async download stalled");
+									LogManager.Log(LoggingLevel.LOG_INFO, Filename + " async download stalled");
 									break;
 								}
 							}
 							if (!downloadSuccessful)
 							{
-								LogManager.Log(LoggingLevel.INFO, Filename + " async download aborted");
+								LogManager.Log(LoggingLevel.LOG_INFO, Filename + " async download aborted");
 								client.CancelAsync();
 							}
 							else
@@ -206,7 +206,7 @@ namespace Priridex.Actions
 					}
 					catch (Exception ex)
 					{
-						LogManager.Log(LoggingLevel.INFO, "Exception downloading file '" + Filename + "' : " + ex.Message);
+						LogManager.Log(LoggingLevel.LOG_INFO, "Exception downloading file '" + Filename + "' : " + ex.Message);
 						success = false;
 					}
 
@@ -222,7 +222,7 @@ namespace Priridex.Actions
 						}
 						catch (Exception ex)
 						{
-							LogManager.Log(LoggingLevel.INFO, "Exception calculating MD5 checksum for '" + Filename + "' : " + ex.Message);
+							LogManager.Log(LoggingLevel.LOG_INFO, "Exception calculating MD5 checksum for '" + Filename + "' : " + ex.Message);
 						}
 						if (success)
 						{
@@ -231,7 +231,7 @@ namespace Priridex.Actions
 								success = false;
 								if (File.Exists(Path.Combine(TempPath, Filename)))
 								{
-									LogManager.Log(LoggingLevel.INFO, "MD5 mismatch for: " + Filename + 
+									LogManager.Log(LoggingLevel.LOG_INFO, "MD5 mismatch for: " + Filename + 
 										"\nExpected MD5: " + MD5Checksum.ToUpper() + 
 										"\nCalculated MD5: " + fileHash.ToUpper() + 
 										"\nExpected size: " + Size.ToString() + 
@@ -240,7 +240,7 @@ namespace Priridex.Actions
 								}
 								else
 								{
-									LogManager.Log(LoggingLevel.INFO, "MD5 mismatch for: " + Filename + 
+									LogManager.Log(LoggingLevel.LOG_INFO, "MD5 mismatch for: " + Filename + 
 										"\nExpected MD5: " + MD5Checksum.ToUpper() + 
 										"\nCalculated MD5: " + fileHash.ToUpper() + 
 										"\nFile was not created.");
@@ -302,11 +302,11 @@ namespace Priridex.Actions
 			}
 			if (unlocked)
 			{
-				LogManager.Log(LoggingLevel.DEBUG, (Filename + " unlocked"));
+				LogManager.Log(LoggingLevel.LOG_DEBUG, (Filename + " unlocked"));
 			}
 			if (!success)
 			{
-				LogManager.Log(LoggingLevel.INFO, "Unable to move '" + Filename + "' " + message);
+				LogManager.Log(LoggingLevel.LOG_INFO, "Unable to move '" + Filename + "' " + message);
 			}
 			return (success && !Cancelled);
 		}
@@ -319,7 +319,7 @@ namespace Priridex.Actions
 
 		private void DownloadProgressChangedHandler(object sender, DownloadProgressChangedEventArgs e)
 		{
-			LogManager.Log(LoggingLevel.FATAL, Filename + " async download " + e.ProgressPercentage.ToString() + "% completed event");
+			LogManager.Log(LoggingLevel.LOG_ERROR, Filename + " async download " + e.ProgressPercentage.ToString() + "% completed event");
 			SetProgressUpdateTimeout();
 		}
 
@@ -345,11 +345,11 @@ namespace Priridex.Actions
 						downloadSuccessful = true;
 					}
 				}
-				LogManager.Log(LoggingLevel.FATAL, Filename + " async download " + reason + " event");
+				LogManager.Log(LoggingLevel.LOG_ERROR, Filename + " async download " + reason + " event");
 			}
 			catch (Exception e)
 			{
-				LogManager.Log(LoggingLevel.INFO, "Exception in DownloadCompletedHandler for '" + Filename + "' : " + e.Message);
+				LogManager.Log(LoggingLevel.LOG_INFO, "Exception in DownloadCompletedHandler for '" + Filename + "' : " + e.Message);
 				// force to a failure
 				downloadSuccessful = false;
 			}

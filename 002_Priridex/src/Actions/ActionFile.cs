@@ -37,7 +37,7 @@ namespace Priridex.Actions
 			}
 			catch (Exception ex)
 			{
-				LogManager.Log(LoggingLevel.INFO, "Exception creating directory '" + TempPath + "' : " + ex.Message);
+				LogManager.Log(LoggingLevel.LOG_INFO, "Exception creating directory '" + TempPath + "' : " + ex.Message);
 				success = false;
 			}
 			return (success && !Cancelled);
@@ -55,7 +55,7 @@ namespace Priridex.Actions
 			}
 			catch (Exception e)
 			{
-				LogManager.Log(LoggingLevel.INFO, "Exception during tmp directory delete : " + e.Message);
+				LogManager.Log(LoggingLevel.LOG_INFO, "Exception during tmp directory delete : " + e.Message);
 				success = false;
 			}
 			return (success && !Cancelled);

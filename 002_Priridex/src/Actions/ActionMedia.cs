@@ -22,7 +22,7 @@ namespace Priridex.Actions
 
 		public Boolean Run()
 		{
-			LogManager.Log(LoggingLevel.DEBUG, "Processing download of media file '" + Filename + "'");
+			LogManager.Log(LoggingLevel.LOG_DEBUG, "Processing download of media file '" + Filename + "'");
 
 			// download the file
 			Boolean success = DownloadFile(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
@@ -57,11 +57,11 @@ namespace Priridex.Actions
 			}
 			if (success)
 			{
-				LogManager.Log(LoggingLevel.DEBUG, "Successfully downloaded media file '" + Filename + "'");
+				LogManager.Log(LoggingLevel.LOG_DEBUG, "Successfully downloaded media file '" + Filename + "'");
 			}
 			else
 			{
-				LogManager.Log(LoggingLevel.INFO, "Download failed for media file '" + Filename + "'");
+				LogManager.Log(LoggingLevel.LOG_INFO, "Download failed for media file '" + Filename + "'");
 			}
 			return (success && !Cancelled);
 		}
@@ -76,7 +76,7 @@ namespace Priridex.Actions
 				success = TagOptFile(info.FullName);
 				if (!success)
 				{
-					LogManager.Log(LoggingLevel.INFO, "Could not tag OPT file");
+					LogManager.Log(LoggingLevel.LOG_INFO, "Could not tag OPT file");
 					if (info.Exists)
 					{
 						info.Delete();
@@ -102,7 +102,7 @@ namespace Priridex.Actions
 					Encryption == null)
 				{
 					SettingsManager.Settings.SetProperty(ConfigProperties.EncryptionID, Encryption);
-					LogManager.Log(LoggingLevel.DEBUG, "File '" + optFile + "' changed ecryption ID to '" + Encryption + "'");
+					LogManager.Log(LoggingLevel.LOG_DEBUG, "File '" + optFile + "' changed ecryption ID to '" + Encryption + "'");
 				}
 			}
 			return (success && !Cancelled);

@@ -25,7 +25,7 @@ namespace Priridex.Actions
 
 		public Boolean Run()
 		{
-			LogManager.Log(LoggingLevel.DEBUG, String.Format(LogMessages.SettingChangeProcessing, ValueName, ValueData));
+			LogManager.Log(LoggingLevel.LOG_DEBUG, String.Format(LogMessages.SettingChangeProcessing, ValueName, ValueData));
 
 			Boolean success = false;
 
@@ -39,7 +39,7 @@ namespace Priridex.Actions
 				}
 				else
 				{
-					LogManager.Log(LoggingLevel.INFO, "Unknown setting '" + ValueName + "'");
+					LogManager.Log(LoggingLevel.LOG_INFO, "Unknown setting '" + ValueName + "'");
 				}
 
 				if (success)

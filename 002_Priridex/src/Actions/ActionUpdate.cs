@@ -14,7 +14,7 @@ namespace Priridex.Actions
 
 		public Boolean Run()
 		{
-			LogManager.Log(LoggingLevel.DEBUG, "Processing update download for '" + Filename + "'");
+			LogManager.Log(LoggingLevel.LOG_DEBUG, "Processing update download for '" + Filename + "'");
 
 			// download the file
 			Boolean success = DownloadFile(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
@@ -61,7 +61,7 @@ namespace Priridex.Actions
 				success = SendConfirmation(SettingsManager.Settings.GetInt(ConfigProperties.MaxCommsRetries), 1);
 				if (success)
 				{
-					LogManager.Log(LoggingLevel.DEBUG, "Successfully downloaded update file '" + Filename + "'");
+					LogManager.Log(LoggingLevel.LOG_DEBUG, "Successfully downloaded update file '" + Filename + "'");
 				}
 			}
 			return (success && !Cancelled);

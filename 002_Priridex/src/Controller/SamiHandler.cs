@@ -35,7 +35,7 @@ namespace Priridex.Controller
             }
             catch (Exception ex)
             {
-                LogManager.Log(LoggingLevel.INFO, "Exception getting list of SAMI files : " + ex.Message);
+                LogManager.Log(LoggingLevel.LOG_INFO, "Exception getting list of SAMI files : " + ex.Message);
             }
             if (File.Exists(smiListPath) == true)
             {

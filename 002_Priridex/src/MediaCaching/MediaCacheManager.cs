@@ -29,7 +29,7 @@ namespace Priridex.MediaCaching
 						Directory.CreateDirectory(cacheDirectory);
 					} catch
 					{
-						LogManager.Log(LoggingLevel.FATAL, "Unable to create cache Directory: " + cacheDirectory);
+						LogManager.Log(LoggingLevel.LOG_ERROR, "Unable to create cache Directory: " + cacheDirectory);
 					}
 				}
 
@@ -109,13 +109,13 @@ namespace Priridex.MediaCaching
 				}
 			} catch
 			{
-				LogManager.Log(LoggingLevel.FATAL, "Unable to deserialise Cached Update manifest: " + actionDirectory.Name);
+				LogManager.Log(LoggingLevel.LOG_ERROR, "Unable to deserialise Cached Update manifest: " + actionDirectory.Name);
 				try
 				{
 					Directory.Delete(actionDirectory.FullName, true);
 				} catch
 				{
-					LogManager.Log(LoggingLevel.WARNING, "Unable to remove cache folder entry: " + actionDirectory.FullName);
+					LogManager.Log(LoggingLevel.LOG_WARNING, "Unable to remove cache folder entry: " + actionDirectory.FullName);
 				}
 				return false;
 			}
@@ -134,7 +134,7 @@ namespace Priridex.MediaCaching
 							{
 								if (!ActionDownload.Utf8FileToAnsi(f.FullName))
 								{
-									LogManager.Log(LoggingLevel.FATAL, "Unable to convert cached SAMI file update, files may still be in use: " + actionDirectory.Name);
+									LogManager.Log(LoggingLevel.LOG_ERROR, "Unable to convert cached SAMI file update, files may still be in use: " + actionDirectory.Name);
 									return false;
 								}
 							}
@@ -159,15 +159,15 @@ namespace Priridex.MediaCaching
 					{
 						if (!ActionDownload.Utf8FileToAnsi(manifest.DestinationFile))
 						{
-							LogManager.Log(LoggingLevel.FATAL, "Unable to convert cached SAMI file update, files may still be in use: " + actionDirectory.Name);
+							LogManager.Log(LoggingLevel.LOG_ERROR, "Unable to convert cached SAMI file update, files may still be in use: " + actionDirectory.Name);
 							return false;
 						}
 					}
 					File.Delete(manifest.SourceFile);
-					LogManager.Log(LoggingLevel.FATAL, "Cached file successfully moved into position: " + manifest.DestinationFile);
+					LogManager.Log(LoggingLevel.LOG_ERROR, "Cached file successfully moved into position: " + manifest.DestinationFile);
 				} catch
 				{
-					LogManager.Log(LoggingLevel.FATAL, "Unable to move cached update, files may still be in use: " + actionDirectory.Name);
+					LogManager.Log(LoggingLevel.LOG_ERROR, "Unable to move cached update, files may still be in use: " + actionDirectory.Name);
 					return false;
 				}
 				AddCacheListEntry(manifest.DestinationFile);
@@ -178,7 +178,7 @@ namespace Priridex.MediaCaching
 				Directory.Delete(actionDirectory.FullName, true);
 			} catch
 			{
-				LogManager.Log(LoggingLevel.WARNING, "Unable to remove cache folder entry: " + actionDirectory.FullName);
+				LogManager.Log(LoggingLevel.LOG_WARNING, "Unable to remove cache folder entry: " + actionDirectory.FullName);
 			}
 			return true;
 		}
@@ -217,7 +217,7 @@ namespace Priridex.MediaCaching
 					);
 			} catch
 			{
-				LogManager.Log(LoggingLevel.FATAL, "Unable to copy Update into the Update Cache: " + filename);
+				LogManager.Log(LoggingLevel.LOG_ERROR, "Unable to copy Update into the Update Cache: " + filename);
 				return;
 			}
 			CreateCacheManifest(cachePath, action);
@@ -246,7 +246,7 @@ namespace Priridex.MediaCaching
 
 		private static void ResetMediaFileAttributes()
 		{
-			LogManager.Log(LoggingLevel.FATAL, "Resetting CAPTIV8 PF directory attributes");
+			LogManager.Log(LoggingLevel.LOG_ERROR, "Resetting CAPTIV8 PF directory attributes");
 			var mediaFilenames = Directory.EnumerateFiles(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "*.*");
 			foreach (string currentFile in mediaFilenames)
 			{
@@ -255,7 +255,7 @@ namespace Priridex.MediaCaching
 					File.SetAttributes(currentFile, FileAttributes.Normal);
 				} catch
 				{
-					LogManager.Log(LoggingLevel.FATAL, "Unable to reset attributes for file: " + currentFile);
+					LogManager.Log(LoggingLevel.LOG_ERROR, "Unable to reset attributes for file: " + currentFile);
 				}
 			}
 		}

@@ -41,7 +41,7 @@ namespace Priridex.UserContent
                     }
                     catch (Exception)
                     {
-                        LogManager.Log(LoggingLevel.LOW, "Copying file failed: " + fi.Name);
+                        LogManager.Log(LoggingLevel.LOG_INFO, "Copying file failed: " + fi.Name);
                     }
                     int perCent = (int)((100.00 / numFiles) * filesDone);
                     if (perCent > perCentDone)
@@ -62,7 +62,7 @@ namespace Priridex.UserContent
             }
             catch (IOException ex)
             {
-                LogManager.Log(LoggingLevel.LOW, "Coping file " + source.FullName + " to " + target.FullName + " failed: " + ex.Message);
+                LogManager.Log(LoggingLevel.LOG_INFO, "Coping file " + source.FullName + " to " + target.FullName + " failed: " + ex.Message);
             }
             return filesDone;
 

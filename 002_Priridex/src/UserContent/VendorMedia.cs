@@ -33,7 +33,7 @@ namespace Priridex.UserContent
                     }
                     catch
                     {
-                        LogManager.Log(LoggingLevel.LOW, "Unable to create Vendor media Folder");
+                        LogManager.Log(LoggingLevel.LOG_INFO, "Unable to create Vendor media Folder");
                     }
                 }
 
@@ -67,7 +67,7 @@ namespace Priridex.UserContent
                     }
                     catch
                     {
-                        LogManager.Log(LoggingLevel.LOW, "Unable to delete Vendor Media manifest XML");
+                        LogManager.Log(LoggingLevel.LOG_INFO, "Unable to delete Vendor Media manifest XML");
                     }
                 }
                 return;
@@ -106,7 +106,7 @@ namespace Priridex.UserContent
                         Rectangle videoDimensions = VideoReader.GetVideoDimensions(fInfo.FullName);
                         logWriter.WriteLine(" - Dimensions: " + videoDimensions.Width.ToString() + "x" + videoDimensions.Height.ToString());
 
-                        LogManager.Log(LoggingLevel.HIGH, "Found a video with extension: " + fInfo.Extension);
+                        LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Found a video with extension: " + fInfo.Extension);
                         if (VideoReader.IsAspectRatioValid(videoDimensions))
                         {
                             logWriter.WriteLine(" - Aspect Ratio: Success");
@@ -136,14 +136,14 @@ namespace Priridex.UserContent
                             xmlwriter.WriteEndElement();
                             xmlwriter.WriteEndElement();
 
-                            LogManager.Log(LoggingLevel.HIGH, "Media added to Vendor Media Manifest: " + fInfo.Name);
+                            LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Media added to Vendor Media Manifest: " + fInfo.Name);
 
                             haveEntries = true;
                         }
                         else
                         {
                             logWriter.WriteLine(" - Aspect Ratio: Failure");
-                            LogManager.Log(LoggingLevel.MEDIUM, "Aspect Ratio Incorrect. 16:9 Required: " + fInfo.FullName);
+                            LogManager.Log(LoggingLevel.LOG_WARNING, "Aspect Ratio Incorrect. 16:9 Required: " + fInfo.FullName);
                         }
                     }
                     else logWriter.WriteLine(" - Extension: Failure: " + fInfo.Extension);
@@ -216,7 +216,7 @@ namespace Priridex.UserContent
             }
             catch (Exception ex)
             {
-                LogManager.Log(LoggingLevel.MEDIUM, "Unable to write VM Manifest File: " + ex.Message);
+                LogManager.Log(LoggingLevel.LOG_WARNING, "Unable to write VM Manifest File: " + ex.Message);
             }
 
             VendorMediaFolderUpdated = true;

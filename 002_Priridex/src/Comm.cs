@@ -326,9 +326,9 @@ namespace Priridex
                 // opened.
                 webRequest.ContentLength = 0;
 
-                HttpWebResponse webResponce = (HttpWebResponse)webRequest.GetResponse();
+                HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
 
-                using (StreamReader reader = new StreamReader(webResponce.GetResponseStream()))
+                using (StreamReader reader = new StreamReader(webResponse.GetResponseStream()))
                 {
                     responseDoc = reader.ReadToEnd();
                 }

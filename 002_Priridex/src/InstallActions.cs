@@ -44,9 +44,9 @@ namespace Priridex
           mediaDirectory.Delete(true);
         }
       }
-      catch (Exception createException)
+      catch (Exception deleteException)
       {
-        LogManager.Log(LoggingLevel.LOG_ERROR, "Exception deleting media directory : " + createException.Message);
+        LogManager.Log(LoggingLevel.LOG_ERROR, "Exception deleting media directory : " + deleteException.Message);
       }
       return true;
     }

@@ -533,7 +533,7 @@ public class Program
 
 	/// <summary>
 	/// Starts the STA browser thread when it is not already running, then, if showMedia is set,
-	/// loads the CMS address built from CallerURIBase followed by the activation code. Returns
+	/// loads the CMS address built from iVueDisplayDomain followed by the activation code. Returns
 	/// false only when a new thread could not be started.
 	/// </summary>
 	private bool StartBrowser(bool showMedia)
@@ -744,7 +744,7 @@ public class Program
 	}
 
 	/// <summary>
-	/// Returns true once BrowserRestartPeriod hours have passed since the browser thread started
+	/// Returns true once BrowserMaxHours hours have passed since the browser thread started
 	/// and the current hour lies within the tolerance window. A period of 0 or less disables the
 	/// restart; a negative start hour allows any hour.
 	/// </summary>
@@ -806,7 +806,7 @@ public class Program
 	#region updater
 
 	/// <summary>
-	/// Polls settings every FileUpdateCheckDelayMin minutes after a 30-second start delay and, once
+	/// Polls settings every UpdateCheckPeriod minutes after a 30-second start delay and, once
 	/// the scheduled time has passed, launches the updater copied into updateTmp and exits this
 	/// process. Sleeping in 1-second steps lets updateThreadAbort end the thread within about a
 	/// second.
@@ -966,13 +966,13 @@ public class Program
 
 	private static bool AppIsAlreadyRunning()
 	{
-		// Check for already-extant UID on system
-		bool isNewUID = true;
+		// Check for an already-running instance
+		bool initiallyOwned = true;
 		bool isNewProcess;
 		// Requests initial ownership; isNewProcess is false when another process already created
 		// the named mutex, which marks a second instance.
-		appMutex = new Mutex(isNewUID, Properties.Settings.Default.AppMutexName, out isNewProcess);
-		if((isNewUID && isNewProcess) == false)
+		appMutex = new Mutex(initiallyOwned, Properties.Settings.Default.AppMutexName, out isNewProcess);
+		if((initiallyOwned && isNewProcess) == false)
 		{
 			return true;
 		}
@@ -1120,7 +1120,7 @@ public class Program
 				// Suspended, SuspendRequested. Aborted plus Stopped therefore reads as ABORTED,
 				// and AbortRequested combined with WaitSleepJoin reads as BLOCKED rather than
 				// ABORTING.
-				switch((ThreadState)newState)
+				switch(newState)
 				{
 					case ThreadState.Running:
 						state = Program.BrowserState.RUNNING;

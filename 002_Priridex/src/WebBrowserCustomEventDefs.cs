@@ -21,12 +21,12 @@ namespace Priridex
 
         private string _URL;
         private string _frame;
-        private int _statudCode;
+        private int _statusCode;
         private bool _cancel;
 
         public string URL { get { return _URL; } }
         public string Frame { get { return _frame; } }
-        public int StatusCode { get { return _statudCode; } }
+        public int StatusCode { get { return _statusCode; } }
         public bool Cancel { get { return _cancel; } }
 
         //
@@ -36,7 +36,7 @@ namespace Priridex
         {
             _URL = URL;
             _frame = frame;
-            _statudCode = statusCode;
+            _statusCode = statusCode;
             _cancel = cancel;
         }
     }

@@ -53,8 +53,8 @@ namespace Priridex
  	        string xml = string.Empty;
 
             if (!File.Exists(path)) return string.Empty;
-            FileInfo x = new FileInfo(path);
-            if (x.Length == 0) return string.Empty;
+            FileInfo fileInfo = new FileInfo(path);
+            if (fileInfo.Length == 0) return string.Empty;
 
             XmlDocument doc = new XmlDocument();
             try

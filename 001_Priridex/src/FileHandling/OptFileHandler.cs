@@ -159,14 +159,14 @@ namespace Priridex.FileHandling
                             }
 
                             // Then add a marker so we can keep track of what's ours! :)
-                            byte[] o_marker_bytes = new ASCIIEncoding().GetBytes(Properties.Settings.Default.PriridexMarker);
+                            byte[] markerBytes = new ASCIIEncoding().GetBytes(Properties.Settings.Default.PriridexMarker);
                             // The marker goes right after the key, at EncryptionLength, over part
                             // of the padding; EncryptionLength plus the marker length must not
                             // exceed OptFileHeaderSize.
                             iIndex = 0;
                             while ( iIndex < Properties.Settings.Default.PriridexMarker.Length )
                             {
-                                buffer[Properties.Settings.Default.EncryptionLength + iIndex] = o_marker_bytes[iIndex];
+                                buffer[Properties.Settings.Default.EncryptionLength + iIndex] = markerBytes[iIndex];
                                 iIndex++;
                             }
                         }
@@ -230,9 +230,9 @@ namespace Priridex.FileHandling
                             Array.Clear(buffer, 0, Properties.Settings.Default.EncryptionLength);
 
                             // Check if we should delete the Marketing section.
-                            byte[] o_marker_bytes = new ASCIIEncoding().GetBytes(Properties.Settings.Default.PriridexMarker);
+                            byte[] markerBytes = new ASCIIEncoding().GetBytes(Properties.Settings.Default.PriridexMarker);
                             numbBytesRead = 0;
-                            while ((numbBytesRead < Properties.Settings.Default.PriridexMarker.Length) && (buffer[Properties.Settings.Default.EncryptionLength + numbBytesRead] == o_marker_bytes[numbBytesRead])){ numbBytesRead++; }
+                            while ((numbBytesRead < Properties.Settings.Default.PriridexMarker.Length) && (buffer[Properties.Settings.Default.EncryptionLength + numbBytesRead] == markerBytes[numbBytesRead])){ numbBytesRead++; }
 
                             // Bytes from EncryptionLength up to OptFileHeaderSize are zeroed only
                             // when the loop above ran through the full marker length.

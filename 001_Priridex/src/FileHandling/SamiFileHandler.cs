@@ -16,9 +16,9 @@ namespace Priridex.FileHandling
         {
             bool success = false;
             // Starts at 0, so only positive merit values from the scan are kept.
-            int yourMerit = 0;
+            int highestMerit = 0;
             RegistryKey root;
-            RegistryKey subkeyArray;
+            RegistryKey instanceKey;
 
             // Read the InstanceCLSIDs.
             try
@@ -26,10 +26,10 @@ namespace Priridex.FileHandling
                 root = Registry.ClassesRoot;
                 // A missing key returns null, which throws inside this try and makes the method
                 // return false.
-                subkeyArray = root.OpenSubKey("CLSID\\{083863F1-70DE-11D0-BD40-00A0C911CE86}\\Instance", true);
-                foreach (String rootSubKey in subkeyArray.GetSubKeyNames())
+                instanceKey = root.OpenSubKey("CLSID\\{083863F1-70DE-11D0-BD40-00A0C911CE86}\\Instance", true);
+                foreach (String rootSubKey in instanceKey.GetSubKeyNames())
                 {
-                    RegistryKey theKey = subkeyArray.OpenSubKey(rootSubKey);
+                    RegistryKey theKey = instanceKey.OpenSubKey(rootSubKey);
 
                     foreach (String value in theKey.GetValueNames())
                     {
@@ -49,17 +49,17 @@ namespace Priridex.FileHandling
                                 thisMerit = BitConverter.ToInt32(filterData, 4);
                                 // After the loop this holds the highest merit across all
                                 // instances, including the target filter itself.
-                                if (thisMerit > yourMerit)
+                                if (thisMerit > highestMerit)
                                 {
-                                    yourMerit = thisMerit;
-                                    LogManager.Log(LoggingLevel.LOG_INFO, "New highest merit: " + yourMerit.ToString() + "\n");
+                                    highestMerit = thisMerit;
+                                    LogManager.Log(LoggingLevel.LOG_INFO, "New highest merit: " + highestMerit.ToString() + "\n");
                                 }
                                 break;
                         }
                     }
                     theKey.Close();
                 }
-                subkeyArray.Close();
+                instanceKey.Close();
             }
             catch (Exception e)
             {
@@ -72,44 +72,44 @@ namespace Priridex.FileHandling
             {
                 // The second pass targets one instance under the same key and raises its merit to
                 // the highest one found.
-                subkeyArray = root.OpenSubKey("CLSID\\{083863F1-70DE-11D0-BD40-00A0C911CE86}\\Instance\\{48025243-2D39-11CE-875D-00608CB78066}", true);
+                instanceKey = root.OpenSubKey("CLSID\\{083863F1-70DE-11D0-BD40-00A0C911CE86}\\Instance\\{48025243-2D39-11CE-875D-00608CB78066}", true);
 
-                foreach (String value in subkeyArray.GetValueNames())
+                foreach (String value in instanceKey.GetValueNames())
                 {
                     if (value == "FilterData")
                     {
-                        byte[] filterData = (byte[])subkeyArray.GetValue(value);
+                        byte[] filterData = (byte[])instanceKey.GetValue(value);
                         // The value is raised only when lower, so running again after a fix
                         // changes nothing and returns false.
-                        if (BitConverter.ToInt32(filterData, 4) < yourMerit)
+                        if (BitConverter.ToInt32(filterData, 4) < highestMerit)
                         {
-                            string tmp_string;
+                            string hexData;
 
                             // GetBytes uses the same byte order as ToInt32, so bytes 4 to 7
                             // round-trip. On a little-endian machine, 0x00600000 is stored as 00
                             // 00 60 00.
-                            byte[] meritData = BitConverter.GetBytes(yourMerit);
-                            tmp_string = BitConverter.ToString(filterData);
-                            tmp_string = tmp_string.Replace("-", string.Empty);
-                            LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Old Value: " + tmp_string + "\n-------------------------------------\n");
+                            byte[] meritData = BitConverter.GetBytes(highestMerit);
+                            hexData = BitConverter.ToString(filterData);
+                            hexData = hexData.Replace("-", string.Empty);
+                            LogManager.Log(LoggingLevel.LOG_IMPORTANT, "Old Value: " + hexData + "\n-------------------------------------\n");
 
                             filterData[4] = meritData[0];
                             filterData[5] = meritData[1];
                             filterData[6] = meritData[2];
                             filterData[7] = meritData[3];
 
-                            tmp_string = BitConverter.ToString(filterData);
-                            tmp_string = tmp_string.Replace("-", string.Empty);
-                            LogManager.Log(LoggingLevel.LOG_IMPORTANT, "New Value" + tmp_string + "\n-------------------------------------\n");
+                            hexData = BitConverter.ToString(filterData);
+                            hexData = hexData.Replace("-", string.Empty);
+                            LogManager.Log(LoggingLevel.LOG_IMPORTANT, "New Value" + hexData + "\n-------------------------------------\n");
                             // Writes all of FilterData back with only bytes 4 to 7 changed; this
                             // needs write access under HKEY_CLASSES_ROOT, and a denial is caught
                             // as pt2.
-                            subkeyArray.SetValue(value, filterData);
+                            instanceKey.SetValue(value, filterData);
                             success = true;
                         }
                     }
                 }
-                subkeyArray.Close();
+                instanceKey.Close();
             }
             catch (Exception e)
             {

@@ -46,24 +46,24 @@ namespace Priridex.SystemServices
                 byte[] shutdownInt = (byte[])shutdownTime;
                 // The bytes are little-endian. Sums above int.MaxValue wrap negative in unchecked
                 // arithmetic but keep the same 32 bits.
-                int num1 = (int)shutdownInt[0] + (int)shutdownInt[1] * 256 + (int)shutdownInt[2] * 256 * 256 + (int)shutdownInt[3] * 256 * 256 * 256;
-                int num2 = (int)shutdownInt[4] + (int)shutdownInt[5] * 256 + (int)shutdownInt[6] * 256 * 256 + (int)shutdownInt[7] * 256 * 256 * 256;
+                int lowDateTime = shutdownInt[0] + shutdownInt[1] * 256 + shutdownInt[2] * 256 * 256 + shutdownInt[3] * 256 * 256 * 256;
+                int highDateTime = shutdownInt[4] + shutdownInt[5] * 256 + shutdownInt[6] * 256 * 256 + shutdownInt[7] * 256 * 256 * 256;
 
-                systemTime.dwLowDateTime = num1;
-                systemTime.dwHighDateTime = num2;
+                systemTime.dwLowDateTime = lowDateTime;
+                systemTime.dwHighDateTime = highDateTime;
                 // The low half is cast to uint so it is not sign-extended. As a long, -1 would set
                 // all 64 bits and wipe out the high half.
                 long sysTime = (long)systemTime.dwHighDateTime << 32 | (uint)systemTime.dwLowDateTime;
 
                 // FILETIME counts 100-nanosecond intervals and is read here as UTC.
-                DateTime shuttdnTime = DateTime.FromFileTimeUtc(sysTime);
+                DateTime shutdownTimeUtc = DateTime.FromFileTimeUtc(sysTime);
 
                 TimeZoneInfo localZone = TimeZoneInfo.Local;
                 TimeZoneInfo utcZone = TimeZoneInfo.Utc;
 
                 // The result is converted to local time because the stored launch time comes from
                 // DateTime.Now.
-                lastShutdown = TimeZoneInfo.ConvertTime(shuttdnTime, utcZone, localZone);
+                lastShutdown = TimeZoneInfo.ConvertTime(shutdownTimeUtc, utcZone, localZone);
             }
 
             return lastShutdown;

@@ -5,7 +5,7 @@ namespace Priridex.UI
 {
     public static class VisibilityHelperMethods
     {
-        private const int WS_SHOWNORMAL = 1;
+        private const int SW_SHOWNORMAL = 1;
 
         [DllImport("user32.dll")]
         public static extern bool SystemParametersInfo(uint uiAction, uint uiParam, uint pvParam, uint fWinIni);
@@ -29,7 +29,7 @@ namespace Priridex.UI
                 (0),
                 SPIF_UPDATEINIFILE | SPIF_SENDWININICHANGE);
 
-            ShowWindowAsync(myHandle, WS_SHOWNORMAL);  // Show the window
+            ShowWindowAsync(myHandle, SW_SHOWNORMAL);  // Show the window
             SetForegroundWindow(myHandle); // Then bring it to the foreground
 
             SystemParametersInfo(
@@ -41,7 +41,7 @@ namespace Priridex.UI
 
         public static void SetWindowNormal(IntPtr myHandle)
         {
-            ShowWindowAsync(myHandle, WS_SHOWNORMAL);  // Show the window
+            ShowWindowAsync(myHandle, SW_SHOWNORMAL);  // Show the window
             SetForegroundWindow(myHandle); // Then bring it to the foreground
 
         }

@@ -10,7 +10,7 @@ namespace Priridex.Controller
     {
         #region Constants
 
-        const int WS_SHOWNORMAL = 1;
+        const int SW_SHOWNORMAL = 1;
         #endregion Constants
         #region DLLImports
 
@@ -45,7 +45,7 @@ namespace Priridex.Controller
             SystemParametersInfo(0x2001, 0, 0, 3);
 
             // Set our window to be normal
-            FileStructManager.ShowWindowAsync(myHandle, WS_SHOWNORMAL);
+            FileStructManager.ShowWindowAsync(myHandle, SW_SHOWNORMAL);
             FileStructManager.SetForegroundWindow(myHandle);
 
             // Restore the foreground lock timeout
@@ -56,7 +56,7 @@ namespace Priridex.Controller
         public void SetWindowNormal(IntPtr myHandle)
         {
             // Set our window to be normal
-            FileStructManager.ShowWindowAsync(myHandle, WS_SHOWNORMAL);
+            FileStructManager.ShowWindowAsync(myHandle, SW_SHOWNORMAL);
             FileStructManager.SetForegroundWindow(myHandle);
         }
 

@@ -54,10 +54,10 @@ namespace Priridex.UserContent
                 }
 
                 // Copy each subdirectory using recursion.
-                foreach (DirectoryInfo source_subDir in source.GetDirectories())
+                foreach (DirectoryInfo sourceSubDir in source.GetDirectories())
                 {
-                    DirectoryInfo destinationSubDir = target.CreateSubdirectory(source_subDir.Name);
-                    filesDone = CopyAll(source_subDir, destinationSubDir, numFiles, bgWorker, filesDone);
+                    DirectoryInfo destinationSubDir = target.CreateSubdirectory(sourceSubDir.Name);
+                    filesDone = CopyAll(sourceSubDir, destinationSubDir, numFiles, bgWorker, filesDone);
                 }
             }
             catch (IOException ex)

@@ -199,7 +199,7 @@ namespace iVueUpdater
                 {
                     // The old product must be removed before the new MSI is installed; for EXE,
                     // CMD and BAT updates this step does nothing.
-                    PerformSuccessful = RunUnIninstaller(UpdateMethod, OldAppUninstallGUID);
+                    PerformSuccessful = RunUninstaller(UpdateMethod, OldAppUninstallGUID);
                     if (!PerformSuccessful)
                     {
                         ExitCode = 3;
@@ -370,7 +370,7 @@ namespace iVueUpdater
         }
 
         // --------------------------------------------------------------------------
-        static bool RunUnIninstaller(UpdateType UpdateMethod, string targetGUID)
+        static bool RunUninstaller(UpdateType UpdateMethod, string targetGUID)
         {
             bool PerformSuccessful = true;
 

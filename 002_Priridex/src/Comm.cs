@@ -181,7 +181,7 @@ namespace Priridex
                 {
                     try
                     {
-                        Priridex.Logging.LogManager.Log(LoggingLevel.LOG_INFO, "Uploading XML doc to CMS (HTTP POST)");
+                        LogManager.Log(LoggingLevel.LOG_INFO, "Uploading XML doc to CMS (HTTP POST)");
                         NetworkCredential myNetworkCredential = new NetworkCredential(username, password, serverURL);
                         CredentialCache myCredentialCache = new CredentialCache();
                         myCredentialCache.Add(new Uri(serverURL), "Basic", myNetworkCredential);
@@ -231,13 +231,11 @@ namespace Priridex
                                 byte[] buffer = new BinaryReader(streamResponse).ReadBytes((int)webResponse.ContentLength);
                                 // convert the bytes into a string
                                 string responseDoc = Encoding.UTF8.GetString(buffer);
-                                Priridex.Logging.LogManager.Log(LoggingLevel.LOG_INFO, "Command Upload Success: " + Environment.NewLine + "========= PURE RESPONSE ========" + Environment.NewLine + responseDoc + Environment.NewLine + "========= END ========");
-
-                                FileInfo fiFlash = new FileInfo(SettingsManager.Settings.GetString(ConfigProperties.ActivationKey));
+                                LogManager.Log(LoggingLevel.LOG_INFO, "Command Upload Success: " + Environment.NewLine + "========= PURE RESPONSE ========" + Environment.NewLine + responseDoc + Environment.NewLine + "========= END ========");
                             }
                             else
                             {
-                                Priridex.Logging.LogManager.Log(LoggingLevel.LOG_INFO, "Command Upload Success: OK Response from CMS");
+                                LogManager.Log(LoggingLevel.LOG_INFO, "Command Upload Success: OK Response from CMS");
                             }
                         }
                         // Error status codes make GetResponse throw and are logged in the catch.
@@ -246,7 +244,7 @@ namespace Priridex
                     }
                     catch (Exception e)
                     {
-                        Priridex.Logging.LogManager.Log(LoggingLevel.LOG_ERROR, "Exception in HTTP upload: " + e.Message);
+                        LogManager.Log(LoggingLevel.LOG_ERROR, "Exception in HTTP upload: " + e.Message);
                     }
                 }
             }
@@ -256,11 +254,11 @@ namespace Priridex
         /// Only reachability matters here, so the downloaded body is discarded. Exceptions other
         /// than WebException leave the result as UNKNOWN.
         /// </summary>
-        public static Priridex.Comm.CommResult SendEmptyMessage(string serverURI, int timeout)
+        public static CommResult SendEmptyMessage(string serverURI, int timeout)
         {
-            Priridex.Logging.LogManager.Log(Priridex.Logging.LoggingLevel.LOG_INFO, "Sending message to CMS");
+            LogManager.Log(LoggingLevel.LOG_INFO, "Sending message to CMS");
 
-            Priridex.Comm.CommResult res = Priridex.Comm.CommResult.UNKNOWN;
+            CommResult res = CommResult.UNKNOWN;
 
             try
             {
@@ -269,16 +267,16 @@ namespace Priridex
 
                     client.DownloadData(serverURI);
                 }
-                res = Priridex.Comm.CommResult.SUCCESS;
+                res = CommResult.SUCCESS;
             }
             catch (WebException wEx)
             {
-                Priridex.Logging.LogManager.Log(Priridex.Logging.LoggingLevel.LOG_ERROR, "Problem sending message : " + wEx.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, "Problem sending message : " + wEx.Message);
                 res = GetResultFromException(wEx);
             }
             catch (Exception e)
             {
-                Priridex.Logging.LogManager.Log(Priridex.Logging.LoggingLevel.LOG_ERROR, "Exception sending message to CMS : " + e.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, "Exception sending message to CMS : " + e.Message);
             }
 
             return res;
@@ -291,12 +289,12 @@ namespace Priridex
         /// <param name="timeout"></param>
         /// <param name="responseDoc"></param>
         /// <returns></returns>
-        public Priridex.Comm.CommResult GetXmlDoc(string serverURI, TimeSpan timeout, ref string responseDoc)
+        public CommResult GetXmlDoc(string serverURI, TimeSpan timeout, ref string responseDoc)
         {
             // clear the active command document
-            Priridex.Logging.LogManager.Log(Priridex.Logging.LoggingLevel.LOG_INFO, "Getting XML doc from CMS");
+            LogManager.Log(LoggingLevel.LOG_INFO, "Getting XML doc from CMS");
 
-            Priridex.Comm.CommResult res = Priridex.Comm.CommResult.UNKNOWN;
+            CommResult res = CommResult.UNKNOWN;
             // Cleared first so the caller sees an empty string whenever the result is not SUCCESS.
             responseDoc = string.Empty;
 
@@ -333,17 +331,17 @@ namespace Priridex
                     responseDoc = reader.ReadToEnd();
                 }
 
-                res = Priridex.Comm.CommResult.SUCCESS;
+                res = CommResult.SUCCESS;
             }
             catch (WebException wEx)
             {
-                Priridex.Logging.LogManager.Log(Priridex.Logging.LoggingLevel.LOG_ERROR, "Problem getting XML doc : " + wEx.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, "Problem getting XML doc : " + wEx.Message);
                 res = GetResultFromException(wEx);
                 responseDoc = string.Empty;
             }
             catch (Exception e)
             {
-                Priridex.Logging.LogManager.Log(Priridex.Logging.LoggingLevel.LOG_ERROR, "Exception getting XML doc : " + e.Message);
+                LogManager.Log(LoggingLevel.LOG_ERROR, "Exception getting XML doc : " + e.Message);
                 responseDoc = string.Empty;
             }
           
@@ -354,30 +352,30 @@ namespace Priridex
         /// Only five transport statuses are mapped. Everything else, including ProtocolError from
         /// HTTP error codes, becomes UNKNOWN.
         /// </summary>
-        private static Priridex.Comm.CommResult GetResultFromException(WebException e)
+        private static CommResult GetResultFromException(WebException e)
         {
-            Priridex.Comm.CommResult res;
+            CommResult res;
 
             switch (e.Status)
             {
                 case WebExceptionStatus.NameResolutionFailure:
-                    res = Priridex.Comm.CommResult.DNS_ERROR;
+                    res = CommResult.DNS_ERROR;
                     break;
                 case WebExceptionStatus.ConnectFailure:
-                    res = Priridex.Comm.CommResult.SITE_NOT_FOUND;
+                    res = CommResult.SITE_NOT_FOUND;
                     break;
                 case WebExceptionStatus.SendFailure:
-                    res = Priridex.Comm.CommResult.SEND_FAILED;
+                    res = CommResult.SEND_FAILED;
                     break;
                 case WebExceptionStatus.ReceiveFailure:
-                    res = Priridex.Comm.CommResult.RECEIVE_FAILED;
+                    res = CommResult.RECEIVE_FAILED;
                     break;
                 case WebExceptionStatus.Timeout:
-                    res = Priridex.Comm.CommResult.TIMEOUT;
+                    res = CommResult.TIMEOUT;
                     break;
 
                 default:
-                    res = Priridex.Comm.CommResult.UNKNOWN;
+                    res = CommResult.UNKNOWN;
                     break;
             }
 

@@ -275,9 +275,7 @@ namespace Priridex
                             switch (nextName)
                             {
                                 case ACCESSURL:
-                                    ActionDownload aud = (ActionDownload)nextAction;
-                                    aud.AccessUrl = xmlValidator.Value;
-                                    nextAction = aud;
+                                    ((ActionDownload)nextAction).AccessUrl = xmlValidator.Value;
                                     nextName = curName;
                                     break;
                                 case RESPONSEURL:
@@ -285,71 +283,52 @@ namespace Priridex
                                     nextName = curName;
                                     break;
                                 case FILENAME:
-                                    ActionFile af = (ActionFile)nextAction;
-                                    af.Filename = xmlValidator.Value;
-                                    nextAction = af;
+                                    ((ActionFile)nextAction).Filename = xmlValidator.Value;
                                     nextName = curName;
                                     break;
                                 case LOCATION:
-                                    ActionFile afa = (ActionFile)nextAction;
+                                    ActionFile fileAction = (ActionFile)nextAction;
                                     if (xmlValidator.Value.Contains("Program Files/"))
                                     {
-                                        afa.FilePath = System.IO.Path.Combine(FileHandling.FileHelperMethods.ProgramFilesFolderName, xmlValidator.Value.Substring(xmlValidator.Value.IndexOf("Program Files") + 14)).Replace("\\", "/");
+                                        fileAction.FilePath = System.IO.Path.Combine(FileHandling.FileHelperMethods.ProgramFilesFolderName, xmlValidator.Value.Substring(xmlValidator.Value.IndexOf("Program Files") + 14)).Replace("\\", "/");
                                     }
                                     else
                                     {
-                                        afa.FilePath = xmlValidator.Value;
+                                        fileAction.FilePath = xmlValidator.Value;
                                     }
 
-                                    nextAction = afa;
                                     nextName = curName;
                                     break;
                                 case SIZE:
-                                    ActionDownload afd = (ActionDownload)nextAction;
-                                    afd.Size = Convert.ToInt32(xmlValidator.Value);
-                                    nextAction = afd;
+                                    ((ActionDownload)nextAction).Size = Convert.ToInt32(xmlValidator.Value);
                                     nextName = curName;
                                     break;
                                 case ACTIONTIME:
-                                    ActionUpdate au = (ActionUpdate)nextAction;
-                                    au.ActionTime = xmlValidator.Value;
-                                    nextAction = au;
+                                    ((ActionUpdate)nextAction).ActionTime = xmlValidator.Value;
                                     nextName = curName;
                                     break;
                                 case ENCRYPTION:
-                                    ActionMedia azm = (ActionMedia)nextAction;
-                                    azm.Encryption = xmlValidator.Value;
-                                    nextAction = azm;
+                                    ((ActionMedia)nextAction).Encryption = xmlValidator.Value;
                                     nextName = curName;
                                     break;
                                 case KEY:
-                                    ActionSetConfig asck = (ActionSetConfig)nextAction;
-                                    asck.KeyName = xmlValidator.Value;
-                                    nextAction = asck;
+                                    ((ActionSetConfig)nextAction).KeyName = xmlValidator.Value;
                                     nextName = curName;
                                     break;
                                 case CONVERSION:
-                                    ActionDownload afc = (ActionDownload)nextAction;
-                                    afc.Conversion = xmlValidator.Value;
-                                    nextAction = afc;
+                                    ((ActionDownload)nextAction).Conversion = xmlValidator.Value;
                                     nextName = curName;
                                     break;
                                 case VALUE:
-                                    ActionSetConfig asv = (ActionSetConfig)nextAction;
-                                    asv.ValueName = xmlValidator.Value;
-                                    nextAction = asv;
+                                    ((ActionSetConfig)nextAction).ValueName = xmlValidator.Value;
                                     nextName = curName;
                                     break;
                                 case DATA:
-                                    ActionSetConfig asd = (ActionSetConfig)nextAction;
-                                    asd.ValueData = xmlValidator.Value;
-                                    nextAction = asd;
+                                    ((ActionSetConfig)nextAction).ValueData = xmlValidator.Value;
                                     nextName = curName;
                                     break;
                                 case MD5:
-                                    ActionDownload aum = (ActionDownload)nextAction;
-                                    aum.MD5Checksum = xmlValidator.Value;
-                                    nextAction = aum;
+                                    ((ActionDownload)nextAction).MD5Checksum = xmlValidator.Value;
                                     nextName = curName;
                                     break;
                                 default: break;

@@ -88,8 +88,8 @@ namespace Priridex.FileHandling
 		{
 			// Decimal division throws on a zero height, which is caught below and reported as
 			// invalid.
-			decimal width = (decimal)rect.Width;
-			decimal height = (decimal)rect.Height;
+			decimal width = rect.Width;
+			decimal height = rect.Height;
 
 			try
 			{

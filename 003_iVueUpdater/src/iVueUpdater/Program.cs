@@ -81,10 +81,6 @@ namespace iVueUpdater
                     {
                         InstallOptions = args[4];
                     }
-                    if (args.Length > 5)
-                    {
-                        string tmpString = args[5];
-                    }
                 }
             }
 

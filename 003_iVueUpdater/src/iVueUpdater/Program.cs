@@ -42,9 +42,8 @@ namespace iVueUpdater
             try
             {
                 bool createNew;
-                // The name must match CommonDefs.UpdaterAppMutexName so other code can detect that
-                // the updater is running.
-                appMutex = new System.Threading.Mutex(true, "IVUE_Updater_MUTEX", out createNew);
+                // Other code detects that the updater is running by this name.
+                appMutex = new System.Threading.Mutex(true, Solution.Common.CommonDefs.UpdaterAppMutexName, out createNew);
 
                 if (!(createNew))
                 {
@@ -303,7 +302,7 @@ namespace iVueUpdater
                         ProcessStillRunning = true;
 
                         LogInfo("  Waiting up to " + MaxSeconds.ToString() + " seconds for '" + ProcessName + "' to close...");
-                        if (TestProc.WaitForExit(MaxSeconds * 1000) == false)
+                        if (TestProc.WaitForExit(MaxSeconds * Solution.Common.CommonDefs.T_SECOND) == false)
                         {
                             LogInfo("  ERROR: " + ProcessName + " did not close in time");
                             PerformSuccessful = false;
@@ -461,7 +460,7 @@ namespace iVueUpdater
                 PerformSuccessful = (ExitCode == 0);
 
                 // --- Hold for a succesful write (Just in case)
-                System.Threading.Thread.Sleep(PostExecDelaySeconds * 1000);
+                System.Threading.Thread.Sleep(PostExecDelaySeconds * Solution.Common.CommonDefs.T_SECOND);
 
                 // --- OK, we're done here.
                 if (!PerformSuccessful)

@@ -95,8 +95,8 @@ namespace Priridex.Logging
         /// <summary>
         /// Static routine to write out a string to a debug log.
         /// </summary>
-        /// <param name="sError">The string to write to the log.</param>
-        static private void LogMessage(string sError)
+        /// <param name="message">The string to write to the log.</param>
+        static private void LogMessage(string message)
         {
             // Any failure, including on the fallback file, is swallowed, so logging never throws
             // to the caller.
@@ -116,11 +116,11 @@ namespace Priridex.Logging
                 }
 
                 // A null or empty message is written as a blank line with no timestamp.
-                if ((!string.IsNullOrEmpty(sError)))
+                if ((!string.IsNullOrEmpty(message)))
                 {
-                    sError = DateTime.Now.ToString() + " " + sError;
+                    message = DateTime.Now.ToString() + " " + message;
                 }
-                sw.WriteLine(sError);
+                sw.WriteLine(message);
                 sw.Flush();
                 sw.Close();
             }

@@ -37,9 +37,9 @@ namespace Priridex.Actions
 					int minute = Convert.ToInt32(items[1]);
 
 					// format of expected ActionTime is 24 hour HH:MM
-					DateTime conversionTime = DateTime.Now;
+					DateTime now = DateTime.Now;
 
-					DateTime nextUpdateTime = new DateTime(conversionTime.Year, conversionTime.Month, conversionTime.Day, hour, minute, conversionTime.Second);
+					DateTime nextUpdateTime = new DateTime(now.Year, now.Month, now.Day, hour, minute, now.Second);
 					if (DateTime.Now.CompareTo(nextUpdateTime) >= 0)
 					{
 						nextUpdateTime = nextUpdateTime.AddDays(1.0);
